@@ -1,0 +1,22 @@
+using FaxAssistManager.Classes;
+using MVVMLibrary;
+using SQLRepository;
+using StorkLibrary;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace FaxAssistManager.UserControls
+{
+    /// <summary>
+    /// Interaction logic for AccountInfo.xaml
+    /// </summary>
+    public partial class AccountInfo : UserControl
+    {
+        public AccountInfo()
+        {
+            // InitializeComponent loads the XAML and assigns the named fields, so touch no field
+            // before it.
+            InitializeComponent();
+        }
+    }
+}

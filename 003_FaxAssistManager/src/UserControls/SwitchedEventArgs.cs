@@ -1,0 +1,23 @@
+using System;
+
+namespace FaxAssistManager.UserControls
+{
+    /// <summary>
+    /// Carries the state the SwitchButton moved to. It is set once in the constructor.
+    /// </summary>
+    public class SwitchedEventArgs : EventArgs
+    {
+        public SwitchedEventArgs(ActiveStatus activeStatus)
+        {
+            NewStatus = activeStatus;
+        }
+
+        /// <summary>
+        /// Gets the new status.
+        /// </summary>
+        /// <value>
+        /// The new status.
+        /// </value>
+        public ActiveStatus NewStatus { get; private set; }
+    }
+}
