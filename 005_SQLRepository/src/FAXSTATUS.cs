@@ -10,10 +10,16 @@ namespace SQLRepository
     /// Explicit values fix each state's number; renumbering changes what stored integers mean.
     /// </summary>
     public enum FAXSTATUS {
-        NEW = 0,
-        INPROGRESS = 1,
-        FAILED = 2, 
-        COMPLETED = 3
+        Pending = 0,
+        Inprogress = 1,
+        Failed = 2,
+        Completed = 3
+    }
+
+    public enum FAXOUTPUTTYPE
+    {
+        Storage,
+        Printer
     }
 
 }
