@@ -32,7 +32,7 @@ namespace FaxAssist
         private static string tempFolder = String.Empty;
         private const string logConfigFile = "ServiceLogging.xml";
         private const string mailboxListXMLFile = "MailboxList.xml";
-        private const string encryptionKey = "<ENCRYPTION_KEY>";
+        internal const string encryptionKey = "<ENCRYPTION_KEY>";
 
         private static int checkInterval = 60;
         private DateTime? lastPurgeDate;
@@ -51,7 +51,7 @@ namespace FaxAssist
             fileDeleteList = new List<string>();
 
             currentDirectory = Util.GetExecutionDirectory();
-            tempFolder = currentDirectory + "temp\\";
+            tempFolder = currentDirectory + "temp" + Path.DirectorySeparatorChar;
 
             log4net.Config.XmlConfigurator.ConfigureAndWatch(new System.IO.FileInfo(currentDirectory + logConfigFile));
 
@@ -647,7 +647,7 @@ namespace FaxAssist
 
                 log.Info("Reached maximum attempts, moving fax to failed location");
 
-                string storageFolder = SqlHelper.GetFailedFolderPath() + username + "\\";
+                string storageFolder = SqlHelper.GetFailedFolderPath() + username + Path.DirectorySeparatorChar;
                 try
                 {
                     //Verify the location
@@ -852,7 +852,7 @@ namespace FaxAssist
                         foreach (DataRow drow in drs)
                         {
                             string csvPassword = Util.DBNullToString(drow["Password"]);
-                            string password = csvPassword.Length > 23 ? Cryptography.Encrypt(csvPassword, encryptionKey) : csvPassword;
+                            string password = csvPassword.Length > 23 ? Cryptography.Decrypt(csvPassword, encryptionKey) : csvPassword;
                             string username = Util.DBNullToString(drow["Username"]);
                             if (Util.DBNullToBoolean(drow["IsSynced"], false) && username == item.Username && password == item.Password)
                             {
@@ -1029,7 +1029,7 @@ namespace FaxAssist
                         }
 
                         bool isMetadataInserted = false;
-                        string documentFolder = SqlHelper.GetDocumentFolderPath() + mailbox.Username + "\\";
+                        string documentFolder = SqlHelper.GetDocumentFolderPath() + mailbox.Username + Path.DirectorySeparatorChar;
 
                         if (!Util.CreateDirectory(documentFolder))
                         {
@@ -1671,7 +1671,7 @@ namespace FaxAssist
                                 continue;
                             }
 
-                            string documentFolder = SqlHelper.GetDocumentFolderPath() + mailbox.Username + "\\";
+                            string documentFolder = SqlHelper.GetDocumentFolderPath() + mailbox.Username + Path.DirectorySeparatorChar;
 
                             if (!Util.CreateDirectory(documentFolder))
                             {
@@ -1879,61 +1879,6 @@ namespace FaxAssist
                     log.Error("Error deleting file: " + file, ex);
                 }
             }
-        }
-
-        internal string DBNullToString(object value)
-        {
-            if (value != System.DBNull.Value)
-            {
-                return value.ToString();
-            }
-            else
-            {
-                return string.Empty;
-            }
-        }
-
-        internal string DBNullToString(object value, string defaultIfNull)
-        {
-            if (value != System.DBNull.Value)
-            {
-                return value.ToString();
-            }
-            else
-            {
-                return defaultIfNull;
-            }
-        }
-
-        internal bool DBNullToBoolean(object value, bool defaultIfNull)
-        {
-            bool returnVal = defaultIfNull;
-            try
-            {
-                return value == System.DBNull.Value ? defaultIfNull : Convert.ToBoolean(value);
-            }
-            catch
-            {
-                log.Error("Error converting value to BOOLEAN: " + value.ToString());
-                log.Error("Will return default BOOLEAN value: " + defaultIfNull.ToString());
-            }
-            return returnVal;
-        }
-
-        internal int DBNullToInt32(object value, int defaultIfNull)
-        {
-            int returnVal = defaultIfNull;
-
-            try
-            {
-                return value == System.DBNull.Value ? defaultIfNull : Convert.ToInt32(value);
-            }
-            catch
-            {
-                log.Error("Error converting value to INTEGER: " + value.ToString());
-                log.Error("Will return default INTEGER value: " + defaultIfNull.ToString());
-            }
-            return returnVal;
         }
 
         protected override void Dispose(bool disposing)

@@ -1,5 +1,4 @@
 using MisaTix.IWS.IWSService;
-using Common;
 using log4net;
 using System;
 using System.IO;

@@ -5,6 +5,7 @@ using SQLRepository;
 using log4net;
 using System;
 using System.Configuration;
+using System.IO;
 
 namespace FaxAssist
 {
@@ -16,16 +17,16 @@ namespace FaxAssist
     {       
         private static readonly ILog log = LogManager.GetLogger("SqlHelper");
 
-        private const string databaseName = "faxrepository";
-        private const string inprogresstableName = "faxmanifest";
-        private const string failedTableName = "failedfaxes";
+        internal const string databaseName = "faxrepository";
+        internal const string inprogresstableName = "faxmanifest";
+        internal const string failedTableName = "failedfaxes";
         private const string logTableName = "errorlog";
         private const string completedTableName = "processedfaxes";
 
-        private const string faxRepoFolderName = "faxrepository";
-        private const string databaseFolderName = "database";
+        internal const string faxRepoFolderName = "faxrepository";
+        internal const string databaseFolderName = "database";
         private const string documentFolderName = "processing";
-        private const string failedFolderName = "failed";
+        internal const string failedFolderName = "failed";
 
         private static string dbPath = string.Empty;
         private static string currentDirectory = string.Empty;
@@ -88,7 +89,7 @@ namespace FaxAssist
             {
                 // dbPath is set only here, so ConnectDatabase must run after CreateDatabase or it
                 // builds its connection path from an empty string.
-                dbPath = currentDirectory + faxRepoFolderName + @"\" + databaseFolderName;
+                dbPath = currentDirectory + faxRepoFolderName + Path.DirectorySeparatorChar + databaseFolderName;
                 log.Info("Creating the databse in the location: " + dbPath);
                 // Failures are logged but never returned or rethrown, so callers carry on even
                 // when no database exists.
@@ -113,7 +114,7 @@ namespace FaxAssist
         {
             try
             {
-                string connectionString = dbPath + @"\" + databaseName;
+                string connectionString = dbPath + Path.DirectorySeparatorChar + databaseName;
                 log.Info("Connecting the database from location: " + connectionString);
                 // A failed connection is only logged, at info level; later queries will then fail
                 // on their own.
@@ -474,11 +475,11 @@ namespace FaxAssist
             // Paths are built under the execution directory, for example
             // <dir>faxrepository\processing\, and end with a separator so a file name can be
             // appended directly.
-            return currentDirectory + faxRepoFolderName + @"\" + documentFolderName + @"\";
+            return currentDirectory + faxRepoFolderName + Path.DirectorySeparatorChar + documentFolderName + Path.DirectorySeparatorChar;
         }
         public static string GetFailedFolderPath()
         {
-            return currentDirectory + faxRepoFolderName + @"\" + failedFolderName + @"\";
+            return currentDirectory + faxRepoFolderName + Path.DirectorySeparatorChar + failedFolderName + Path.DirectorySeparatorChar;
         }
 
         /// <summary>

@@ -11,19 +11,17 @@ using System.Windows;
 
 namespace FaxAssistManager
 {
-    public class Common
+    public static partial class Common
     {
-
-        private static ILog log = LogManager.GetLogger(typeof(Common));
 
         #region Local Services definitions
 
-        public bool IsLocalServiceInstalled()
+        public static bool IsLocalServiceInstalled()
         {
             return FaxAssistServiceController.IsServiceInstalled;
         }
 
-        public string GetLocalServiceStatus()
+        public static string GetLocalServiceStatus()
         {
             if (FaxAssistServiceController.ServiceController == null)
             {
@@ -35,7 +33,7 @@ namespace FaxAssistManager
             }
         }
 
-        public bool IsLocalServiceStarted()
+        public static bool IsLocalServiceStarted()
         {
             if (FaxAssistServiceController.ServiceController == null)
             {
@@ -51,41 +49,6 @@ namespace FaxAssistManager
         }
         #endregion
         public static String DayPlural(int days) { return days > 1 ? "s" : string.Empty; }
-        #region Disk Space validation
-
-        /// <summary> Gets driver space information for currently executing folder </summary>
-        /// <returns> The disk space occupied </returns>
-        public static Int64 GetDriveSpace()
-        {
-            log.Debug("Getting Drive letter from executable path");
-
-            string driveLetter = System.Environment.CurrentDirectory.Substring(0, 1);
-
-            log.InfoFormat("Drive letter is : {0}", driveLetter);
-
-            log.Info("Getting Drive free space in bytes");
-
-            return (new DriveInfo(driveLetter).AvailableFreeSpace);
-        }
-
-        public const Int64 MinimumDiskSpaceToAlert = 50 * 1024 * 1024; 
-        
-        /// <summary> Checks whether sufficient disk space is available </summary>
-        public static Boolean SufficientDriveSpace()
-        {
-            if(Common.GetDriveSpace() <= Common.MinimumDiskSpaceToAlert)
-                return false;
-            return true;
-        }
-
-        public static string FormatDriveSpace(Int64 driveSpace)
-        {
-            if (driveSpace >= 1073741824)
-                return string.Format("{0}GB", driveSpace / 1024 / 1024 / 1024);
-            return string.Format("{0}MB", driveSpace / 1024 / 1024);
-        }
-
-        #endregion
         #region Operating Types
 
         /// <summary> Gets the Operating System type of the machine </summary>
@@ -142,65 +105,5 @@ namespace FaxAssistManager
         }
 
         #endregion
-
-        public static Boolean DBNullToBoolean(Object value, Boolean result)
-        {
-            try
-            {
-                if (value == null || value == DBNull.Value) return result;
-                return Convert.ToBoolean(value);
-            }
-            catch (Exception)
-            {
-                return result;
-            }
-        }
-
-        public static DateTimeOffset DBNullToDateTimeOffset(Object value, DateTimeOffset result)
-        {
-            DateTimeOffset returnResult;
-            try
-            {
-                if (value == null || value == DBNull.Value) return result;
-
-                returnResult = DateTimeOffset.Parse(value.ToString());
-                return returnResult;
-            }
-            catch (Exception)
-            {
-                return result;
-            }
-        }
-
-        public static Int32 DBNullToInt32(Object value, Int32 result)
-        {
-            try
-            {
-                if (value == null || value == DBNull.Value) return result;
-                return Convert.ToInt32(value);
-            }
-            catch (Exception)
-            {
-                return result;
-            }
-        }
-
-        public static String DBNullToString(Object value, String result)
-        {
-            try
-            {
-                if (value == null || value == DBNull.Value) return result;
-                return Convert.ToString(value);
-            }
-            catch (Exception)
-            {
-                return result;
-            }
-        }
-
-        public static String DBNullToString(Object value)
-        {
-            return DBNullToString(value, Strings.EmptyString);
-        }
     }
 }

@@ -15,24 +15,21 @@ using System.Windows.Forms;
 using System.Windows.Threading;
 using System.Xml.Linq;
 using FaxAssistManager.AppSettings;
-using FaxAssistManager.AppSettings.Interfaces;
 using FaxAssistManager.ChildWindows;
 using FaxAssistManager.Constants;
 using FaxAssistManager.Controllers;
-using FaxAssistManager.Converter;
-using FaxAssistManager.Database;
 using FaxAssistManager.Helpers;
 using FaxAssistManager.Interfaces;
 using FaxAssistManager.Models;
 using FaxAssistManager.ViewModels;
-using FaxAssistManager.ViewModels.Interfaces;
 using FaxAssistManager.Views;
-using Impulse.UI;
 using log4net;
 using Newtonsoft.Json;
 using SQLRepository;
 using Telerik.Windows.Controls;
 using mb = AuthenticationService;
+using Cryptography = FaxAssist.Cryptography;
+using dfsc = FaxAssist.FaxMailRetriever;
 
 namespace FaxAssistManager
 {
@@ -1027,7 +1024,7 @@ namespace FaxAssistManager
                     totalRecordsInMailboxList = mailboxListDataTable.Rows.Count;
 
                     //Path to the XML file storing the data for the application
-                    string executableFilePath = Util.GetExecutionDirectory() + "MailBoxList.xml";
+                    string executableFilePath = Util.GetExecutionDirectory() + "MailboxList.xml";
 
                     log.InfoFormat("Updating the XML file {0}", executableFilePath);
                     mailboxListDataSet.WriteXml(executableFilePath);
@@ -1954,7 +1951,7 @@ namespace FaxAssistManager
 
                 log.Debug("Validating the existence of Mailboxlist.xml");
 
-                if (!File.Exists(Util.GetExecutionDirectory() + "MailBoxList.xml"))
+                if (!File.Exists(Util.GetExecutionDirectory() + "MailboxList.xml"))
                 {
                     log.Debug("Mailboxlist.xml doesn't Exist in application folder");
 
@@ -3194,7 +3191,7 @@ namespace FaxAssistManager
                 mailboxListDataSet.Clear();
 
                 //Path to the XML file storing the data for the application
-                string value = Util.GetExecutionDirectory() + "MailBoxList.xml";
+                string value = Util.GetExecutionDirectory() + "MailboxList.xml";
 
                 if (File.Exists(value))
                 {
@@ -3227,7 +3224,7 @@ namespace FaxAssistManager
         {
             try
             {
-                String executionPath = Util.GetExecutionDirectory() + "MailBoxList.xml";
+                String executionPath = Util.GetExecutionDirectory() + "MailboxList.xml";
 
                 DataSet dataSet = new DataSet();
 

@@ -3,7 +3,6 @@ namespace FaxAssistManager
     using System;
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
-    using AuthenticationService;
     using FaxAssistManager.Helpers;
 
     /// <summary>

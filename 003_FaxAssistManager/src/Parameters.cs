@@ -25,6 +25,11 @@ namespace FaxAssistManager
         }
     }
 
+    /// <summary>
+    /// Handles the event fired when the value of a parameter changes.
+    /// </summary>
+    public delegate void ValueChangedEventHandler(object sender, ValueChangedEventArgs eventArgs);
+
     #endregion EventArgs
 
     /// <summary>

@@ -136,14 +136,14 @@ namespace SQLRepository
         }
 
         /// <summary>
-        /// Runs a query; null on error.
+        /// Runs a query, its values bound to @p0, @p1...; null on error.
         /// </summary>
-        public static DataTable ExecuteQuery(string sql)
+        public static DataTable ExecuteQuery(string sql, params object[] args)
         {
             DataTable dt = new DataTable();
             bool done = Execute("running query: " + sql, (conn, tx) =>
             {
-                using (SQLiteCommand cmd = new SQLiteCommand(sql, conn, tx))
+                using (SQLiteCommand cmd = Command(conn, tx, sql, args))
                 using (SQLiteDataAdapter adapter = new SQLiteDataAdapter(cmd))
                 {
                     adapter.Fill(dt);

@@ -1,4 +1,3 @@
-using FaxAssistManager.Eula;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -6,6 +5,7 @@ using System.Linq;
 using System.Xml.Linq;
 using log4net;
 using System.Reflection;
+using Cryptography = FaxAssist.Cryptography;
 
 namespace FaxAssistManager.Helpers
 {
@@ -233,7 +233,7 @@ namespace FaxAssistManager.Helpers
         {
             try
             {
-                string sFileName = AppDomain.CurrentDomain.BaseDirectory + "\\mailboxlist.xml";
+                string sFileName = Util.GetExecutionDirectory() + "MailboxList.xml";
                 if (File.Exists(sFileName))
                 {
                     log.InfoFormat("Updating the cryptography data in the file : {0}", sFileName);
@@ -258,82 +258,7 @@ namespace FaxAssistManager.Helpers
         /// <returns>True/False</returns>
         public bool IsEncryptionLogicChanged(string encryptedDataOldLogic, out string encryptedDataNewLogic)
         {
-            string Func = "IsEncryptionLogicChanged";
-            log.Debug(">>>" + Func);
-
-            encryptedDataNewLogic = string.Empty;
-            bool isLogicChanged = true;
-            string decryptedData = string.Empty;
-
-            try
-            {
-                //If the given data is null then return false.
-                if (string.IsNullOrEmpty(encryptedDataOldLogic))
-                {
-                    return false;
-                }
-                try
-                {
-                    //First try to decrypt with new logic
-                    decryptedData = Cryptography.Decrypt(encryptedDataOldLogic, String.Empty);
-                    isLogicChanged = !string.IsNullOrEmpty(decryptedData);
-
-                    //If it is decrypted properly then the data is encrypted with new encryption logic, Return the orginal data as it is to avoid unnecssary encryption
-                    if (isLogicChanged)
-                    {
-                        log.DebugFormat("Encrypted data already using new logic");
-                        encryptedDataNewLogic = encryptedDataOldLogic;
-                        return true;
-                    }
-
-                }
-                catch
-                {
-                    isLogicChanged = false;
-                }
-
-                //If unable to decrypt with new logic, call Old Decrypt and try to decrypt it using old logic
-                if (!isLogicChanged)
-                {
-                    try
-                    {
-                        decryptedData = Common.Decrypt_Obsolete(encryptedDataOldLogic);
-                        isLogicChanged = !string.IsNullOrEmpty(decryptedData);
-                    }
-                    catch
-                    {
-                        isLogicChanged = false;
-                    }
-                }               
-
-                if (!isLogicChanged)
-                {
-                    try
-                    {
-                        decryptedData = Cryptography.Decrypt_Obsolete(encryptedDataOldLogic, String.Empty); //Decrypt with Emty key Obsolete
-                        isLogicChanged = !string.IsNullOrEmpty(decryptedData);
-                    }
-                    catch
-                    {
-                        isLogicChanged = false;
-                    }
-                }
-
-                if (isLogicChanged)
-                {
-                    encryptedDataNewLogic = Cryptography.Encrypt(decryptedData, Common.CRYPTOGRAPHYKEY);//Encrypt It Using Standard Cryptography Logic
-                    log.DebugFormat("Migrate encrypted data from old logic to new logic");
-                    return true;
-                }
-                log.DebugFormat("Data not encrypted, encrypting the data.");
-                encryptedDataNewLogic = Cryptography.Encrypt(encryptedDataOldLogic, Common.CRYPTOGRAPHYKEY);//Encrypt It Using Standard Cryptography Logic
-                isLogicChanged = !string.IsNullOrEmpty(encryptedDataNewLogic);
-            }
-            finally
-            {
-                log.DebugFormat("<<<{0} ReturnValue={1}", Func, isLogicChanged);
-            }
-            return isLogicChanged;
+            return FaxAssist.Util.IsEncryptionLogicChanged(encryptedDataOldLogic, out encryptedDataNewLogic);
         }
 
 

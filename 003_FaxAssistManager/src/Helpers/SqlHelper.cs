@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.SqlClient;
+using System.IO;
 using FaxAssistManager.AppSettings;
 using log4net;
 using FaxAssistManager.Constants;
+using SQLRepository;
+using ServiceSqlHelper = FaxAssist.SqlHelper;
 
 namespace FaxAssistManager.Helpers
 {
@@ -222,23 +226,109 @@ namespace FaxAssistManager.Helpers
         public static String GetFailedFaxesPath()
         {
             String failedFaxPath = String.Empty;
-           
-            Dictionary<string, string> commonSettings = GetCommonSettings();
-          
+
+            // The service's failed folder (faxrepository/failed/<user>/).
             if (String.IsNullOrEmpty(SqlConfigSettings.FailedFaxesPath) == true)
             {
-                SqlConfigSettings.FailedFaxesPath = Constants.Constants.GetDBLocation(FaxAssistManagerConfigurationManager.ConfigPath) + ApplicationConstants.PRINTER_DESTINATION_DIRECTORY + @"\";
-                
-                commonSettings.Add(SqlConfigSettings.FAILED_FAXES_PATH_KEY, SqlConfigSettings.FailedFaxesPath);
-                
-                UpdateCommonSettings(SqlConfigSettings.FAILED_FAXES_PATH_KEY, SqlConfigSettings.FailedFaxesPath);
+                SqlConfigSettings.FailedFaxesPath = Constants.Constants.GetDBLocation(FaxAssistManagerConfigurationManager.ConfigPath) + ApplicationConstants.PRINTER_DESTINATION_DIRECTORY + Path.DirectorySeparatorChar;
             }
 
             failedFaxPath = SqlConfigSettings.FailedFaxesPath;
 
-            failedFaxPath = failedFaxPath.EndsWith(@"\") ? failedFaxPath : failedFaxPath + @"\";
+            failedFaxPath = failedFaxPath.EndsWith(Path.DirectorySeparatorChar.ToString()) ? failedFaxPath : failedFaxPath + Path.DirectorySeparatorChar;
 
             return failedFaxPath;
+        }
+
+        // Columns of the service's fax tables.
+        internal static string faxIdColName => ServiceSqlHelper.faxIdColName;
+        internal static string faxLocColName => ServiceSqlHelper.faxLocColName;
+        internal static string usernameColName => ServiceSqlHelper.usernameColName;
+        internal static string msgIdColName => ServiceSqlHelper.msgIdColName;
+        internal static string outputTypeColName => ServiceSqlHelper.outputTypeColName;
+        internal static string outputLocColName => ServiceSqlHelper.outputLocColName;
+
+        /// <summary> Connects to the service's database; false when there is none yet </summary>
+        public static bool ConnectDatabase()
+        {
+            return DatabaseHelpers.ConnectDatabase(Constants.Constants.GetDBLocation(FaxAssistManagerConfigurationManager.ConfigPath) + ApplicationConstants.DB_NAME);
+        }
+
+        /// <summary> The faxes the service has still to deliver </summary>
+        public static DataTable GetProcessingRecords()
+        {
+            return DatabaseHelpers.GetDataTableForDBTable(ServiceSqlHelper.inprogresstableName, true) ?? new DataTable();
+        }
+
+        /// <summary> The faxes the service gave up on </summary>
+        public static DataTable GetFailedRecords()
+        {
+            return DatabaseHelpers.GetDataTableForDBTable(ServiceSqlHelper.failedTableName, true) ?? new DataTable();
+        }
+
+        /// <summary>
+        /// Hands a failed fax back to the service: its file back into the processing folder, its row back into the
+        /// manifest as pending with the service's MaxAttempt attempts.
+        /// </summary>
+        public static bool MovingFaxesToProcessing(DataRow dr)
+        {
+            try
+            {
+                string failedLocation = Common.DBNullToString(dr[faxLocColName]);
+                string documentFolder = ServiceSqlHelper.GetDocumentFolderPath() + Common.DBNullToString(dr[usernameColName]) + Path.DirectorySeparatorChar;
+                string faxLocation = documentFolder + Path.GetFileName(failedLocation);
+                log.InfoFormat("Moving fax {0} back to processing: {1}", dr[faxIdColName], faxLocation);
+                Directory.CreateDirectory(documentFolder);
+                File.Copy(failedLocation, faxLocation, true);
+
+                string maxAttempt = FaxAssistManagerConfigurationManager.OpenServiceConfiguration().AppSettings.Settings["MaxAttempt"]?.Value;
+                Dictionary<string, object> values = new Dictionary<string, object>
+                {
+                    { ServiceSqlHelper.statusColName, FAXSTATUS.Pending.ToString() },
+                    { ServiceSqlHelper.attemptColName, FaxAssist.Util.DBNullToInt32(maxAttempt, 10) },
+                    { ServiceSqlHelper.processedOnColName, DateTime.Now.ToString() },
+                    { faxLocColName, faxLocation }
+                };
+                if (!DatabaseHelpers.MoveRecords(ServiceSqlHelper.failedTableName, ServiceSqlHelper.inprogresstableName, Common.DBNullToString(dr[faxIdColName]), true, values))
+                {
+                    log.Error("Error while moving the fax back to processing");
+                    return false;
+                }
+
+                DeleteFailedFile(failedLocation);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                log.Error("Error while moving the fax back to processing", ex);
+                return false;
+            }
+        }
+
+        /// <summary> Deletes failed faxes: faxPaths[i] is the file of faxIds[i] </summary>
+        public static void DeleteRecords(List<int> faxIds, List<string> faxPaths)
+        {
+            for (int i = 0; i < faxIds.Count; i++)
+            {
+                if (DatabaseHelpers.ExecuteQuery("DELETE FROM " + ServiceSqlHelper.failedTableName + " WHERE " + faxIdColName + " = @p0", faxIds[i]) == null)
+                {
+                    log.ErrorFormat("Error while deleting the failed fax {0}", faxIds[i]);
+                    continue;
+                }
+
+                DeleteFailedFile(faxPaths[i]);
+            }
+        }
+
+        /// <summary> Deletes a file of the failed folder once no failed fax refers to it </summary>
+        private static void DeleteFailedFile(string faxLocation)
+        {
+            DataTable dt = DatabaseHelpers.ExecuteQuery("SELECT " + faxIdColName + " FROM " + ServiceSqlHelper.failedTableName + " WHERE " + faxLocColName + " = @p0", faxLocation);
+            if (dt != null && dt.Rows.Count == 0 && File.Exists(faxLocation))
+            {
+                log.InfoFormat("Deleting the file {0}", faxLocation);
+                File.Delete(faxLocation);
+            }
         }
     }
 }

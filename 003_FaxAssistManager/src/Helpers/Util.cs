@@ -22,12 +22,12 @@ namespace FaxAssistManager.Helpers
         private static readonly ILog log = LogManager.GetLogger(typeof(Util));
 
         /// <summary>
-        /// Always ends with a backslash, so callers can append a file name directly.
+        /// Always ends with a separator, so callers can append a file name directly. The Manager is
+        /// installed in the service's folder.
         /// </summary>
         internal static string GetExecutionDirectory()
         {
-            FileInfo commandLocation = new FileInfo(Assembly.GetExecutingAssembly().Location);
-            return $"{commandLocation.DirectoryName}\\";
+            return FaxAssist.Util.GetExecutionDirectory();
         }
 
         /// <summary>

@@ -1,7 +1,3 @@
-using FaxAssistManager.Classes;
-using MVVMLibrary;
-using SQLRepository;
-using StorkLibrary;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -20,4 +20,15 @@ namespace FaxAssistManager.UserControls
         /// </value>
         public ActiveStatus NewStatus { get; private set; }
     }
+
+    /// <summary>
+    /// The two sides of a SwitchButton.
+    /// </summary>
+    public enum ActiveStatus
+    {
+        Left,
+        Right
+    }
+
+    public delegate void SwitchedEventHandler(object sender, SwitchedEventArgs e);
 }

@@ -8,6 +8,8 @@ using System.Windows;
 using System.Windows.Input;
 using Messages = FaxAssistManager.Helpers.Messages;
 using Telerik.Windows.Controls;
+using ChilkatUnlocker = FaxAssist.FaxMailRetriever;
+using Cryptography = FaxAssist.Cryptography;
 
 namespace FaxAssistManager.ViewModels
 {

@@ -10,6 +10,7 @@ using System.Windows;
 using System.Windows.Input;
 using Telerik.Windows.Controls;
 using AuthenticationService;
+using ConfigSettings = FaxAssistManager.AppSettings.ConfigSettings;
 
 namespace FaxAssistManager.ViewModels
 {

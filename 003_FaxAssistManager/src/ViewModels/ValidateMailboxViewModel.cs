@@ -2,14 +2,13 @@ using System;
 using System.Windows;
 using System.Windows.Input;
 using Telerik.Windows.Controls;
-using Telerik.Windows.Controls.Navigation;
 using FaxAssistManager.Helpers;
-using MentionTextBoxItem = MentionTextBox.Domain.Contracts.ITextBoxItem;
 using System.ComponentModel;
 using log4net;
 using System.Windows.Forms;
 using FaxAssistManager.AppSettings;
 using Chilkat;
+using dfsc = FaxAssist.FaxMailRetriever;
 
 namespace FaxAssistManager.ViewModels
 {
