@@ -9,7 +9,7 @@ using log4net.Config;
 namespace FaxAssistManager
 {
     /// <summary>
-    /// The Manager's start: logging from Log4Net.config beside the exe, on the first run the settings of an
+    /// The Manager's start: logging from Log4Net.config beside the exe, the licence agreement, on the first run the settings of an
     /// earlier installation, then the main window with its view model.
     /// </summary>
     public partial class App : Application
@@ -22,6 +22,19 @@ namespace FaxAssistManager
 
             XmlConfigurator.ConfigureAndWatch(new FileInfo(Util.GetExecutionDirectory() + "Log4Net.config"));
             log.Info("Starting the Manager");
+
+            // The licence agreement window (About with LicenseAgrementViewModel) until the user agrees.
+            if (!ConfigSettings.AgreeLicenseAgreement)
+            {
+                ShutdownMode = ShutdownMode.OnExplicitShutdown;
+                new ChildWindows.About().ShowDialogWindow(true);
+                if (!ConfigSettings.AgreeLicenseAgreement)
+                {
+                    log.Info("The licence agreement was not accepted");
+                    Shutdown();
+                    return;
+                }
+            }
 
             if (ConfigSettings.IsFirstRun)
             {
