@@ -349,7 +349,7 @@ namespace FaxAssist
             }
         }
 
-        private void ProcessRecievedFaxes()
+        internal void ProcessRecievedFaxes()
         {
             log.Info("Entering ProcessRecievedFaxes");
 

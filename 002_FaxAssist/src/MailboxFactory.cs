@@ -93,9 +93,13 @@ namespace FaxAssist
             return mailboxes;
         }
 
+        /// <summary>
+        /// The column's value; a missing column or an empty element counts as not set.
+        /// </summary>
         private static object Value(DataRow row, string columnName)
         {
-            return row.Table.Columns.Contains(columnName) ? row[columnName] : DBNull.Value;
+            object value = row.Table.Columns.Contains(columnName) ? row[columnName] : DBNull.Value;
+            return value as string == string.Empty ? DBNull.Value : value;
         }
 
         /// <summary>

@@ -163,18 +163,20 @@ namespace FaxAssist
                 log.Info("Tiff Horizontal Resolution: " + tiffImage.HorizontalResolution.ToString());
                 log.Info("Tiff Vertical Resolution: " + tiffImage.VerticalResolution.ToString());
 
-                wFactor = (e.PageSettings.PrintableArea.Width) / tiffImage.Width;
+                // Mono leaves PrintableArea empty; the page bounds stand in for it there.
+                RectangleF printableArea = e.PageSettings.PrintableArea.IsEmpty ? e.PageBounds : e.PageSettings.PrintableArea;
+                wFactor = (printableArea.Width) / tiffImage.Width;
                 // Below 125 dpi vertically, each row must print at double height. The height
                 // factor is halved here so the doubled height at the end still fits the page.
                 if (tiffImage.VerticalResolution < 125)
                 {
                     log.Info("Tiff image is draft resolution");
-                    hFactor = ((e.PageSettings.PrintableArea.Height) / tiffImage.Height) / 2;
+                    hFactor = ((printableArea.Height) / tiffImage.Height) / 2;
                 }
                 else
                 {
                     log.Info("Tiff image is low resolution");
-                    hFactor = (e.PageSettings.PrintableArea.Height) / tiffImage.Height;
+                    hFactor = (printableArea.Height) / tiffImage.Height;
                 }
                 // The smaller factor wins so the image fits both ways. Example: printable area 800
                 // x 1050, image 1728 x 1100 at low resolution. wFactor = 800/1728 ≈ 0.463 and
