@@ -203,7 +203,7 @@ namespace FaxAssist
                 {
                     H = (float)(tiffImage.Height * factor);
                 }
-                log.Debug("Printable Area width: " + e.PageSettings.PrintableArea.Width.ToString() + " and height: " + e.PageSettings.PrintableArea.Height.ToString());
+                log.Debug("Printable Area width: " + printableArea.Width.ToString() + " and height: " + printableArea.Height.ToString());
                 log.Info("Scaled Image width: " + W.ToString() + " and height: " + H.ToString());
                 // The header and footer strips are 10 units tall and as wide as the scaled image,
                 // not the page. They sit at the top and bottom edges of the image.

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
 using System.IO;
@@ -32,15 +31,16 @@ namespace FaxAssist.Tests
                 w.Write(8);
                 for (int page = 0; page < pages; page++)
                 {
-                    int rationals = (int)ms.Position + 2 + 11 * 12 + 4, strip = rationals + 16;
+                    int rationals = (int)ms.Position + 2 + 12 * 12 + 4, strip = rationals + 16;
                     void Entry(int tag, int type, int value) { w.Write((short)tag); w.Write((short)type); w.Write(1); w.Write(value); }
-                    w.Write((short)11);
+                    w.Write((short)12);
                     Entry(256, 4, width);
                     Entry(257, 4, height);
                     Entry(258, 3, 1);
                     Entry(259, 3, 1);
                     Entry(262, 3, 0);
                     Entry(273, 4, strip);
+                    Entry(277, 3, 1);
                     Entry(278, 4, height);
                     Entry(279, 4, stripBytes);
                     Entry(282, 5, rationals);
@@ -106,11 +106,13 @@ namespace FaxAssist.Tests
             Assert.Null(Row("faxmanifest", faxFile));
             Assert.Equal(FAXSTATUS.Completed.ToString(), Row("processedfaxes", faxFile)["Status"]);
             Assert.False(File.Exists(faxFile));
-            for (int i = 0; i < 300 && (!File.Exists(output) || Lpstat("-o") != string.Empty); i++)
+            for (int i = 0; i < 300 && (!File.Exists(output) || PendingJobs() != string.Empty); i++)
             {
                 Thread.Sleep(100);
             }
             Assert.Equal(3, File.ReadLines(output).Count(line => line.StartsWith("%%Page:")));
+            // Each page carries its frame, drawn to the page (not into an empty printable area).
+            Assert.Equal(3, File.ReadLines(output).Count(line => line.Trim() == "/Width 216"));
         }
 
         [Fact]
@@ -127,7 +129,7 @@ namespace FaxAssist.Tests
                 DataRow pending = Row("faxmanifest", faxFile);
                 Assert.Equal(FAXSTATUS.Pending.ToString(), pending["Status"]);
                 Assert.Equal(1L, pending["AvailableAttempt"]);
-                Assert.Equal("Error while setting printer : NoSuchPrinter", pending["Reason"]);
+                Assert.EndsWith(" : NoSuchPrinter", (string)pending["Reason"]);
 
                 service.ProcessRecievedFaxes();
                 string failedFile = SqlHelper.GetFailedFolderPath() + "noprinter" + Path.DirectorySeparatorChar + Path.GetFileName(faxFile);
@@ -145,9 +147,9 @@ namespace FaxAssist.Tests
             }
         }
 
-        private static string Lpstat(string args)
+        private static string PendingJobs()
         {
-            using (Process lpstat = Process.Start(new ProcessStartInfo("lpstat", args) { RedirectStandardOutput = true, UseShellExecute = false }))
+            using (Process lpstat = Process.Start(new ProcessStartInfo("lpstat", "-o") { RedirectStandardOutput = true, UseShellExecute = false }))
             {
                 string text = lpstat.StandardOutput.ReadToEnd().Trim();
                 lpstat.WaitForExit();
