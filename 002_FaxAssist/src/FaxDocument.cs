@@ -58,7 +58,7 @@ namespace FaxAssist
         /// These three are static, so every instance in the process shares one template. It is
         /// loaded by the first instance whose mailbox stores metadata files and is kept after that.
         /// </summary>
-        private static string templateContents = null;
+        internal static string templateContents = null;
         private static string templateFileExtension = null;
         private static string templateFileName = null;
         private string billingCode = null;

@@ -19,7 +19,7 @@ namespace FaxAssist
         /// across calls and mailboxes, and it has no locking, so callers must not poll from several
         /// threads at once.
         /// </summary>
-        private static Dictionary<string, (int retryCount, DateTime lastAttemptDateTime)> faxMessageListFailedToDownload = new Dictionary<string, (int retryCount, DateTime lastAttemptDateTime)>();
+        internal static Dictionary<string, (int retryCount, DateTime lastAttemptDateTime)> faxMessageListFailedToDownload = new Dictionary<string, (int retryCount, DateTime lastAttemptDateTime)>();
         /// <summary>
         /// The method returns nothing. The outcome is left in mailbox.CredentialValidationFailed
         /// and in the token fields. A mailbox with no token signs in with its password; otherwise
