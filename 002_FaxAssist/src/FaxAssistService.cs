@@ -24,8 +24,8 @@ namespace FaxAssist
     {
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger("FaxAssistService");
 
-        private System.Timers.Timer timer;
-        private static List<Mailbox> mailboxList;
+        internal System.Timers.Timer timer;
+        internal static List<Mailbox> mailboxList;
         private List<string> fileDeleteList;
 
         private static string currentDirectory = String.Empty;
@@ -35,7 +35,7 @@ namespace FaxAssist
         internal const string encryptionKey = "<ENCRYPTION_KEY>";
 
         private static int checkInterval = 60;
-        private DateTime? lastPurgeDate;
+        internal DateTime? lastPurgeDate;
         private bool archiveMessagesPurgedToday = false;
 
         private static int syncPoint = 0;
@@ -513,6 +513,7 @@ namespace FaxAssist
                 }
                 catch (Exception ex)
                 {
+                    SqlHelper.UpdateAttemptEntry(ref updateDataTable, dataRow, "Error while copying file from " + faxFileName + " to " + destFile);
                     log.Error("Error copying file: " + faxFileName + " to " + destFile);
                     log.Error("Exception Details", ex);
                 }
@@ -760,7 +761,7 @@ namespace FaxAssist
             }
         }
 
-        private void ProcessUpdateXml()
+        internal void ProcessUpdateXml()
         {
             //Read in the XML file
             try
@@ -897,7 +898,7 @@ namespace FaxAssist
             timer.Enabled = false;
         }
 
-        private async System.Threading.Tasks.Task ProcessMailboxes()
+        internal async System.Threading.Tasks.Task ProcessMailboxes()
         {
             try
             {
@@ -1347,6 +1348,7 @@ namespace FaxAssist
 
             try
             {
+                PdfFontResolver.Register();
                 tempFilepath = Path.GetRandomFileName();
 
                 log.InfoFormat("Creating temporary PDF: {0} to append header/footer", tempFilepath);
