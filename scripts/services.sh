@@ -134,8 +134,6 @@ start)
     cat > "$S/env" <<EOF
 export FAXASSIST_IMAP_HOST=127.0.0.1
 export FAXASSIST_IMAP_PORT=$port
-export FAXASSIST_IMAP_USER=faxuser
-export FAXASSIST_IMAP_PASSWORD=faxpass
 export FAXASSIST_AUTH_SIGNING_KEY=$key
 export CUPS_SERVER=$S/cups.sock
 export FAXASSIST_PRINTER=FaxPrinter

@@ -6,6 +6,5 @@ state=${FAXASSIST_STATE:-/tmp/faxassist-services}
 bash scripts/services.sh start "$state"
 trap 'bash scripts/services.sh stop "$state"' EXIT
 source "$state/env"
-export MONO_IOMAP=all
 dotnet build FaxAssist.slnx
 dotnet test tests/FaxAssist.Tests/FaxAssist.Tests.csproj --no-build

@@ -247,7 +247,7 @@ namespace SQLRepository
 
         private static string ToLocalPath(string path)
         {
-            // The callers build paths with '\'; elsewhere than Windows the separator differs.
+            // A path written with '\' (as on Windows) is taken with this system's separator.
             return path.Replace('\\', Path.DirectorySeparatorChar);
         }
     }

@@ -70,12 +70,10 @@ namespace Chilkat
         }
     }
 
-    /// <summary>Message ids: UIDs (as a new set holds) or sequence numbers.</summary>
+    /// <summary>Message UIDs.</summary>
     public class MessageSet
     {
         internal readonly List<int> Ids = new List<int>();
-
-        internal bool HasUids { get; set; } = true;
 
         public int Count => Ids.Count;
 

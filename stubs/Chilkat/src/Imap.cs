@@ -135,18 +135,17 @@ namespace Chilkat
             return mailboxes;
         }
 
-        /// <summary>Searches the selected mailbox with IMAP search criteria; the set holds UIDs when bUid, else sequence numbers. Null on failure.</summary>
+        /// <summary>The UIDs of the selected mailbox's messages; the callers search for ALL by UID, the only search
+        /// this stand-in makes. Null on failure.</summary>
         public MessageSet Search(string criteria, bool bUid)
         {
             MessageSet set = null;
             Run(() =>
             {
-                var uids = Selected.Search(ParseCriteria(criteria));
-                MessageSet found = new MessageSet { HasUids = bUid };
-                if (bUid)
-                    uids.ToList().ForEach(uid => found.InsertId((int)uid.Id));
-                else if (uids.Count > 0)
-                    Selected.Fetch(uids, MessageSummaryItems.UniqueId).ToList().ForEach(summary => found.InsertId(summary.Index + 1));
+                if (!bUid || !string.Equals((criteria ?? "").Trim(), "ALL", StringComparison.OrdinalIgnoreCase))
+                    throw new NotSupportedException("Only a search for ALL by UID is implemented: " + criteria);
+                MessageSet found = new MessageSet();
+                Selected.Search(SearchQuery.All).ToList().ForEach(uid => found.InsertId((int)uid.Id));
                 set = found;
                 return true;
             });
@@ -268,8 +267,7 @@ namespace Chilkat
                 EmailBundle fetched = new EmailBundle();
                 MessageSummaryItems items = MessageSummaryItems.UniqueId | MessageSummaryItems.Size | (headersOnly ? MessageSummaryItems.Headers : MessageSummaryItems.None);
                 var summaries = messageSet.Count == 0 ? new IMessageSummary[0]
-                    : messageSet.HasUids ? Selected.Fetch(messageSet.Ids.Select(id => new UniqueId((uint)id)).ToList(), items)
-                    : Selected.Fetch(messageSet.Ids.Select(id => id - 1).ToList(), items);
+                    : Selected.Fetch(messageSet.Ids.Select(id => new UniqueId((uint)id)).ToList(), items);
                 foreach (IMessageSummary summary in summaries)
                 {
                     MimeMessage message;
@@ -294,54 +292,6 @@ namespace Chilkat
                 return true;
             });
             return bundle;
-        }
-
-        /// <summary>Turns IMAP search criteria (ALL, SEEN, UNSEEN, DELETED, UNDELETED, FLAGGED, UNFLAGGED, ANSWERED,
-        /// UNANSWERED, BEFORE/SINCE/ON dd-MMM-yyyy, FROM/SUBJECT text), all of which must hold, into a MailKit query.</summary>
-        private static SearchQuery ParseCriteria(string criteria)
-        {
-            SearchQuery query = null;
-            string[] tokens = Regex.Matches(criteria ?? "", "\"[^\"]*\"|\\S+").Cast<Match>().Select(m => m.Value.Trim('"')).ToArray();
-            for (int i = 0; i < tokens.Length; i++)
-            {
-                string key = tokens[i].ToUpperInvariant();
-                SearchQuery term;
-                switch (key)
-                {
-                    case "ALL": term = SearchQuery.All; break;
-                    case "SEEN": term = SearchQuery.Seen; break;
-                    case "UNSEEN": term = SearchQuery.NotSeen; break;
-                    case "DELETED": term = SearchQuery.Deleted; break;
-                    case "UNDELETED": term = SearchQuery.NotDeleted; break;
-                    case "FLAGGED": term = SearchQuery.Flagged; break;
-                    case "UNFLAGGED": term = SearchQuery.NotFlagged; break;
-                    case "ANSWERED": term = SearchQuery.Answered; break;
-                    case "UNANSWERED": term = SearchQuery.NotAnswered; break;
-                    default:
-                        if (i + 1 >= tokens.Length)
-                            throw new ArgumentException("Unsupported search criteria: " + criteria);
-                        string argument = tokens[++i];
-                        if (key == "FROM")
-                            term = SearchQuery.FromContains(argument);
-                        else if (key == "SUBJECT")
-                            term = SearchQuery.SubjectContains(argument);
-                        else
-                        {
-                            DateTime date = DateTime.ParseExact(argument, "d-MMM-yyyy", CultureInfo.InvariantCulture);
-                            if (key == "BEFORE")
-                                term = SearchQuery.DeliveredBefore(date);
-                            else if (key == "SINCE")
-                                term = SearchQuery.DeliveredAfter(date);
-                            else if (key == "ON")
-                                term = SearchQuery.DeliveredOn(date);
-                            else
-                                throw new ArgumentException("Unsupported search criteria: " + criteria);
-                        }
-                        break;
-                }
-                query = query == null ? term : query.And(term);
-            }
-            return query ?? SearchQuery.All;
         }
 
         private bool Run(Func<bool> action)

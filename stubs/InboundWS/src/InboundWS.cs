@@ -1,24 +1,21 @@
 // Stand-in for InboundWS, the provider's inbound web service client. Instead of calling the provider it serves a
 // folder store that Url names (a folder path or file:// URI): <store>/<user>/<id>.<ext> is a fax (any extension
-// but .xml) and <id>.xml its payload; the user is the subject of the "Authorization: Bearer <token>" header,
-// checked by the AuthenticationService stand-in. ContentType, BillingCode and Status come from the payload's
+// but .xml) and <id>.xml its payload; the user is Authentication.UserId, whose "Authorization: Bearer <token>"
+// header the AuthenticationService stand-in checks. ContentType, BillingCode and Status come from the payload's
 // messageType, billingCode and status elements (ContentType "fax" when absent).
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Text;
-using System.Web.Script.Serialization;
 using System.Xml;
 using AuthenticationService;
 
 namespace MisaTix.IWS.IWSService
 {
-    public class InboundWS : IInboundWS, IGetInboundItemList, IGetInboundItemsByID, IRemoveInboundItemsByID
+    public class InboundWS : IGetInboundItemList
     {
         private const int InvalidAccessToken = -486;
-        private const int InvalidCredentials = 103;
         private const int ForwardingNotEnabled = 104;
         private const int ItemFailed = 105;
 
@@ -31,10 +28,6 @@ namespace MisaTix.IWS.IWSService
         public Dictionary<string, string> CustomHeaders { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         public event GetInboundItemListCompletedEventHandler GetInboundItemListCompleted;
-
-        public event GetInboundItemsByIDCompletedEventHandler GetInboundItemsByIDCompleted;
-
-        public event RemoveInboundItemsByIDCompletedEventHandler RemoveInboundItemsByIDCompleted;
 
         public void AddCustomHeader(string name, string value)
         {
@@ -103,12 +96,6 @@ namespace MisaTix.IWS.IWSService
             return new GetInboundItemsByIDExResponse { Success = true, Messages = errors.ToArray(), FailureCount = errors.Count, InboundItemCount = items.Count, InboundItems = items.ToArray() };
         }
 
-        public GetInboundItemsByIDResponse GetInboundItemsByID(Authentication authentication, GetInboundItemsByIDRequest request)
-        {
-            GetInboundItemsByIDExResponse response = GetInboundItemsByIDEx(authentication, new GetInboundItemsByIDExRequest { InboundItemIDs = request.InboundItemIDs });
-            return new GetInboundItemsByIDResponse { Success = response.Success && response.FailureCount == 0, Messages = response.Messages };
-        }
-
         /// <summary>Deletes every file of each id; an id with no file, or one that cannot be deleted, is reported in FailedItemIDs.</summary>
         public RemoveInboundItemsByIDResponse RemoveInboundItemsByID(Authentication authentication, RemoveInboundItemsByIDRequest request)
         {
@@ -137,7 +124,7 @@ namespace MisaTix.IWS.IWSService
             return new RemoveInboundItemsByIDResponse { Success = true, Messages = errors.ToArray(), FailureCount = failed.Count, FailedItemIDs = failed.ToArray() };
         }
 
-        // Calls finish before they return, so the async forms raise their Completed event at once; nothing is left to cancel.
+        // The call finishes before it returns, so the async form raises its Completed event at once; nothing is left to cancel.
         public void GetInboundItemListAsync(Authentication authentication, GetInboundItemListRequest request)
         {
             GetInboundItemListAsync(authentication, request, null);
@@ -146,32 +133,16 @@ namespace MisaTix.IWS.IWSService
         public void GetInboundItemListAsync(Authentication authentication, GetInboundItemListRequest request, object userState)
         {
             GetInboundItemListResponse result = null;
-            Exception error = Call(() => result = GetInboundItemList(authentication, request));
+            Exception error = null;
+            try
+            {
+                result = GetInboundItemList(authentication, request);
+            }
+            catch (Exception ex)
+            {
+                error = ex;
+            }
             GetInboundItemListCompleted?.Invoke(this, new GetInboundItemListCompletedEventArgs(result, error, false, userState));
-        }
-
-        public void GetInboundItemsByIDAsync(Authentication authentication, GetInboundItemsByIDRequest request)
-        {
-            GetInboundItemsByIDAsync(authentication, request, null);
-        }
-
-        public void GetInboundItemsByIDAsync(Authentication authentication, GetInboundItemsByIDRequest request, object userState)
-        {
-            GetInboundItemsByIDResponse result = null;
-            Exception error = Call(() => result = GetInboundItemsByID(authentication, request));
-            GetInboundItemsByIDCompleted?.Invoke(this, new GetInboundItemsByIDCompletedEventArgs(result, error, false, userState));
-        }
-
-        public void RemoveInboundItemsByIDAsync(Authentication authentication, RemoveInboundItemsByIDRequest request)
-        {
-            RemoveInboundItemsByIDAsync(authentication, request, null);
-        }
-
-        public void RemoveInboundItemsByIDAsync(Authentication authentication, RemoveInboundItemsByIDRequest request, object userState)
-        {
-            RemoveInboundItemsByIDResponse result = null;
-            Exception error = Call(() => result = RemoveInboundItemsByID(authentication, request));
-            RemoveInboundItemsByIDCompleted?.Invoke(this, new RemoveInboundItemsByIDCompletedEventArgs(result, error, false, userState));
         }
 
         public void CancelAsync(object userState)
@@ -186,20 +157,7 @@ namespace MisaTix.IWS.IWSService
         {
         }
 
-        private static Exception Call(Action call)
-        {
-            try
-            {
-                call();
-                return null;
-            }
-            catch (Exception ex)
-            {
-                return ex;
-            }
-        }
-
-        /// <summary>The store folder of the bearer token's user, or null with the error to answer. An unreachable
+        /// <summary>The store folder of the caller's user, or null with the error to answer. An unreachable
         /// store throws WebException, as a web service that cannot be reached does.</summary>
         private string UserFolder(Authentication authentication, out WSError error)
         {
@@ -211,7 +169,7 @@ namespace MisaTix.IWS.IWSService
 
             string header;
             string token = CustomHeaders.TryGetValue("Authorization", out header) && header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? header.Substring(7).Trim() : null;
-            string user = TokenSubject(token);
+            string user = authentication?.UserId;
             bool valid;
             try
             {
@@ -224,11 +182,6 @@ namespace MisaTix.IWS.IWSService
             if (!valid)
             {
                 error = new WSError { ErrorCode = InvalidAccessToken, ErrorDescription = "Invalid or expired access token" };
-                return null;
-            }
-            if (!string.IsNullOrEmpty(authentication?.UserId) && !string.Equals(authentication.UserId, user, StringComparison.OrdinalIgnoreCase))
-            {
-                error = new WSError { ErrorCode = InvalidCredentials, ErrorDescription = "Invalid username or password: the access token belongs to another user" };
                 return null;
             }
             string folder = Path.Combine(store, user);
@@ -248,26 +201,6 @@ namespace MisaTix.IWS.IWSService
         private static string PayloadValue(XmlDocument payload, string element)
         {
             return payload?.GetElementsByTagName(element).Cast<XmlNode>().FirstOrDefault()?.InnerText;
-        }
-
-        /// <summary>The "sub" claim of a JWT, read without checking it (ValidateAccessToken checks it).</summary>
-        private static string TokenSubject(string token)
-        {
-            string[] parts = (token ?? "").Split('.');
-            if (parts.Length != 3)
-                return null;
-            try
-            {
-                string payload = parts[1].Replace('-', '+').Replace('_', '/');
-                payload = Encoding.UTF8.GetString(Convert.FromBase64String(payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=')));
-                Dictionary<string, object> claims = new JavaScriptSerializer().DeserializeObject(payload) as Dictionary<string, object>;
-                object subject;
-                return claims != null && claims.TryGetValue("sub", out subject) ? subject as string : null;
-            }
-            catch (Exception ex) when (ex is FormatException || ex is ArgumentException)
-            {
-                return null;
-            }
         }
     }
 }
