@@ -26,7 +26,6 @@ namespace FaxAssistManager
             // The licence agreement window (About with LicenseAgrementViewModel) until the user agrees.
             if (!ConfigSettings.AgreeLicenseAgreement)
             {
-                ShutdownMode = ShutdownMode.OnExplicitShutdown;
                 new ChildWindows.About().ShowDialogWindow(true);
                 if (!ConfigSettings.AgreeLicenseAgreement)
                 {

@@ -36,8 +36,6 @@ namespace FaxAssistManager.AppSettings
         /// <summary>Type of the remote database rows of the Settings table.</summary>
         public const string SQLRemoteDBType = "RemoteDB";
 
-        public const string FAILED_FAXES_PATH_KEY = "FailedFaxesPath";
-
         public static string FailedFaxesPath { get; set; }
     }
 

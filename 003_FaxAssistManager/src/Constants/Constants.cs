@@ -38,9 +38,4 @@ namespace FaxAssistManager.Constants
     {
         public const string Failed = "Failed";
     }
-
-    public static class Strings
-    {
-        public const string EmptyString = "";
-    }
 }

@@ -1,48 +1,35 @@
-// Stand-in for Microsoft.WindowsAPICodePack's open-file dialog: hands on to the WinForms folder or file dialog.
+// Stand-in for Microsoft.WindowsAPICodePack's open-file dialog, used as a folder picker: hands on to the WinForms
+// folder dialog.
 using System.Windows.Forms;
 
 namespace Microsoft.WindowsAPICodePack.Dialogs
 {
     public enum CommonFileDialogResult
     {
-        None,
         Ok,
         Cancel
     }
 
     public class CommonOpenFileDialog
     {
-        /// <summary>Picks a folder instead of a file.</summary>
+        /// <summary>Picks a folder instead of a file (every caller picks folders).</summary>
         public bool IsFolderPicker { get; set; }
 
-        /// <summary>The folder or file chosen.</summary>
+        /// <summary>The folder chosen.</summary>
         public string FileName { get; private set; }
 
         public CommonFileDialogResult ShowDialog()
         {
-            if (IsFolderPicker)
+            using (FolderBrowserDialog dialog = new FolderBrowserDialog())
             {
-                using (FolderBrowserDialog dialog = new FolderBrowserDialog())
+                if (dialog.ShowDialog() != DialogResult.OK)
                 {
-                    return Result(dialog.ShowDialog(), dialog.SelectedPath);
+                    return CommonFileDialogResult.Cancel;
                 }
-            }
 
-            using (OpenFileDialog dialog = new OpenFileDialog())
-            {
-                return Result(dialog.ShowDialog(), dialog.FileName);
+                FileName = dialog.SelectedPath;
+                return CommonFileDialogResult.Ok;
             }
-        }
-
-        private CommonFileDialogResult Result(DialogResult result, string path)
-        {
-            if (result != DialogResult.OK)
-            {
-                return CommonFileDialogResult.Cancel;
-            }
-
-            FileName = path;
-            return CommonFileDialogResult.Ok;
         }
     }
 }
