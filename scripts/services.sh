@@ -132,6 +132,7 @@ start)
     start_dovecot
     start_cups
     cat > "$S/env" <<EOF
+export FAXASSIST_STATE=$S
 export FAXASSIST_IMAP_HOST=127.0.0.1
 export FAXASSIST_IMAP_PORT=$port
 export FAXASSIST_AUTH_SIGNING_KEY=$key

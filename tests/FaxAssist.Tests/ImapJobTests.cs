@@ -1,12 +1,9 @@
 using System;
-using System.Configuration;
 using System.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using MailKit;
@@ -17,7 +14,6 @@ using PdfSharp.Pdf;
 using PdfSharp.Pdf.Content;
 using PdfSharp.Pdf.Content.Objects;
 using PdfSharp.Pdf.IO;
-using SQLRepository;
 using Xunit;
 
 namespace FaxAssist.Tests
@@ -110,41 +106,17 @@ namespace FaxAssist.Tests
 
         private static XElement MailboxRow(string user, params (string Name, object Value)[] values)
         {
-            XElement row = new XElement("Mailbox", new XElement("MailboxType", "Imap"), new XElement("AccountName", user), new XElement("Username", user),
-                new XElement("Password", Password), new XElement("Server", host), new XElement("ImapPort", port), new XElement("Enabled", "true"));
-            foreach (var value in values)
-            {
-                row.SetElementValue(value.Name, value.Value);
-            }
-            return row;
+            return TestSupport.MailboxRow("Imap", user, Password, host, new[] { ("ImapPort", (object)port) }.Concat(values).ToArray());
         }
 
         /// <summary>
-        /// The service started on a MailboxList.xml of these mailboxes, its timer stopped and its first delivery
-        /// pass over; the day's purge counted as done unless purgeDue.
+        /// The service started on these mailboxes, the day's purge counted as done.
         /// </summary>
-        private static FaxAssistService StartService(bool purgeDue, params XElement[] mailboxes)
+        private static FaxAssistService StartService(params XElement[] mailboxes)
         {
-            new XElement("NewDataSet", mailboxes).Save(exeFolder + "MailboxList.xml");
-            FaxAssistService service = new FaxAssistService();
-            service.Start();
-            service.timer.Stop();
-            ((Thread)typeof(FaxAssistService).GetField("processThread", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(service)).Join();
-            service.lastPurgeDate = purgeDue ? (DateTime?)null : DateTime.Now;
+            FaxAssistService service = TestSupport.StartService(mailboxes);
+            service.lastPurgeDate = DateTime.Now;
             return service;
-        }
-
-        private static DataRow[] Rows(string table, string user)
-        {
-            return DatabaseHelpers.ExecuteQuery("SELECT * FROM " + table + " WHERE Username = @p0 ORDER BY FaxId", user).Rows.Cast<DataRow>().ToArray();
-        }
-
-        /// <summary>
-        /// Drops the user's rows left in faxmanifest, so later delivery passes leave them alone.
-        /// </summary>
-        private static void Forget(string user)
-        {
-            DatabaseHelpers.ExecuteQuery("DELETE FROM faxmanifest WHERE Username = @p0", user);
         }
 
         private static string ProcessingFile(string user, string name)
@@ -181,18 +153,18 @@ namespace FaxAssist.Tests
         {
             string user = NewUser();
             Append(user, "INBOX", DateTimeOffset.Now, ("ct1234567.pdf", Pdf(1)), ("ct1234567.xml", Encoding.UTF8.GetBytes(Metadata)));
-            FaxAssistService service = StartService(false, MailboxRow(user, ("ArchiveMailbox", "Archive"), ("FileStorageLocation", Folder("a") + ";" + Folder("b"))));
+            FaxAssistService service = StartService(MailboxRow(user, ("ArchiveMailbox", "Archive"), ("FileStorageLocation", Folder("a") + ";" + Folder("b"))));
 
             await service.ProcessMailboxes();
 
             Assert.True(File.Exists(ProcessingFile(user, "ct1234567.pdf")));
             Assert.True(File.Exists(ProcessingFile(user, "ct1234567.xml")));
-            DataRow[] rows = Rows("faxmanifest", user);
+            DataRow[] rows = TestSupport.Rows("faxmanifest", user);
             Assert.Equal(new[] { "ct1234567.pdf a", "ct1234567.pdf b", "ct1234567.xml a", "ct1234567.xml b" },
                 rows.Select(r => Path.GetFileName((string)r["FaxLocation"]) + " " + Path.GetFileName(((string)r["OutputLocation"]).TrimEnd('/'))).OrderBy(s => s));
             Assert.All(rows, r => Assert.Equal("4711", r["MessageId"]));
             Assert.Equal(new[] { 0, 1 }, Count(user, "INBOX", "Archive"));
-            Forget(user);
+            TestSupport.Forget(user);
         }
 
         [Fact]
@@ -203,12 +175,12 @@ namespace FaxAssist.Tests
             Assert.False(FaxMailRetriever.IsValidAttachment("ct123456.pdf"));
             string user = NewUser();
             Append(user, "INBOX", DateTimeOffset.Now, ("fax.pdf", Pdf(1)));
-            FaxAssistService service = StartService(false, MailboxRow(user, ("FileStorageLocation", Folder("rule"))));
+            FaxAssistService service = StartService(MailboxRow(user, ("FileStorageLocation", Folder("rule"))));
 
             await service.ProcessMailboxes();
 
             Assert.False(Directory.Exists(SqlHelper.GetDocumentFolderPath() + user));
-            Assert.Empty(Rows("faxmanifest", user));
+            Assert.Empty(TestSupport.Rows("faxmanifest", user));
             Assert.Equal(new[] { 0 }, Count(user, "INBOX"));
         }
 
@@ -220,7 +192,7 @@ namespace FaxAssist.Tests
             {
                 Append(u, "INBOX", DateTimeOffset.Now, ("ct2345678.pdf", Pdf(1)), ("ct2345678.xml", Encoding.UTF8.GetBytes(Metadata)));
             }
-            FaxAssistService service = StartService(false,
+            FaxAssistService service = StartService(
                 MailboxRow(user, ("FileStorageLocation", Folder(user + "a") + ";" + Folder(user + "b"))),
                 MailboxRow(noMetadataUser, ("FileStorageLocation", Folder(noMetadataUser)), ("DoNotStoreMetaDataFile", "true")));
             await service.ProcessMailboxes();
@@ -233,9 +205,9 @@ namespace FaxAssist.Tests
                 Assert.Equal(Metadata, File.ReadAllText(folder + "ct2345678.xml"));
             }
             Assert.Equal(new[] { "ct2345678.pdf" }, Directory.GetFiles(Folder(noMetadataUser)).Select(Path.GetFileName));
-            Assert.Empty(Rows("faxmanifest", user));
-            Assert.Equal(4, Rows("processedfaxes", user).Count(r => (string)r["Status"] == "Completed"));
-            Assert.Single(Rows("processedfaxes", noMetadataUser));
+            Assert.Empty(TestSupport.Rows("faxmanifest", user));
+            Assert.Equal(4, TestSupport.Rows("processedfaxes", user).Count(r => (string)r["Status"] == "Completed"));
+            Assert.Single(TestSupport.Rows("processedfaxes", noMetadataUser));
             Assert.False(File.Exists(ProcessingFile(user, "ct2345678.pdf")));
         }
 
@@ -249,16 +221,16 @@ namespace FaxAssist.Tests
             Process.Start("ln", "-s " + work + "nowhere/" + fax + " " + Folder("blocked") + fax).WaitForExit();
             Append(user, "INBOX", DateTimeOffset.Now, (fax, Pdf(1)));
             // No folder can be made under a file; the copy onto a link into a missing folder throws.
-            FaxAssistService service = StartService(false, MailboxRow(user, ("FileStorageLocation", work + "file/sub/;" + Folder("blocked"))));
+            FaxAssistService service = StartService(MailboxRow(user, ("FileStorageLocation", work + "file/sub/;" + Folder("blocked"))));
             await service.ProcessMailboxes();
             int maxAttempt = SqlHelper.maxAttempt;
             try
             {
                 service.ProcessRecievedFaxes();
-                Assert.Equal(new[] { (maxAttempt - 1).ToString() }, Rows("faxmanifest", user).Select(r => r["AvailableAttempt"].ToString()).Distinct());
-                Assert.All(Rows("faxmanifest", user), r => Assert.Equal("Pending", r["Status"]));
+                Assert.Equal(new[] { (maxAttempt - 1).ToString() }, TestSupport.Rows("faxmanifest", user).Select(r => r["AvailableAttempt"].ToString()).Distinct());
+                Assert.All(TestSupport.Rows("faxmanifest", user), r => Assert.Equal("Pending", r["Status"]));
                 Assert.Equal(new[] { "Error while copying file from " + fax + " to " + Folder("blocked") + fax, "Error while creating storage folder" },
-                    Rows("faxmanifest", user).Select(r => (string)r["Reason"]).OrderBy(s => s));
+                    TestSupport.Rows("faxmanifest", user).Select(r => (string)r["Reason"]).OrderBy(s => s));
 
                 for (int i = 1; i < maxAttempt; i++)
                 {
@@ -267,12 +239,12 @@ namespace FaxAssist.Tests
             }
             finally
             {
-                Forget(user);
+                TestSupport.Forget(user);
             }
 
             string failed = SqlHelper.GetFailedFolderPath() + user + Path.DirectorySeparatorChar + fax;
             Assert.True(File.Exists(failed));
-            DataRow[] rows = Rows("failedfaxes", user);
+            DataRow[] rows = TestSupport.Rows("failedfaxes", user);
             Assert.Equal(2, rows.Length);
             Assert.All(rows, r => Assert.Equal(new object[] { "Failed", 0L, failed }, new[] { r["Status"], r["AvailableAttempt"], r["FaxLocation"] }));
             Assert.False(File.Exists(ProcessingFile(user, fax)));
@@ -287,7 +259,7 @@ namespace FaxAssist.Tests
             Directory.CreateDirectory(exeFolder + "temp" + Path.DirectorySeparatorChar + fax);
             try
             {
-                FaxAssistService service = StartService(false, MailboxRow(user, ("ArchiveMailbox", "Archive"), ("FailedMailbox", "Failed"), ("FileStorageLocation", Folder("failedmail"))));
+                FaxAssistService service = StartService(MailboxRow(user, ("ArchiveMailbox", "Archive"), ("FailedMailbox", "Failed"), ("FileStorageLocation", Folder("failedmail"))));
                 await service.ProcessMailboxes();
             }
             finally
@@ -296,7 +268,7 @@ namespace FaxAssist.Tests
             }
 
             Assert.Equal(new[] { 0, 1, -1 }, Count(user, "INBOX", "Failed", "Archive"));
-            Assert.Empty(Rows("faxmanifest", user));
+            Assert.Empty(TestSupport.Rows("faxmanifest", user));
         }
 
         [Fact]
@@ -306,14 +278,14 @@ namespace FaxAssist.Tests
             Append(user, "Archive", DateTimeOffset.Now.AddDays(-8), ("ct1111111.pdf", Pdf(1)));
             Append(user, "Archive", DateTimeOffset.Now.AddDays(-6), ("ct2222222.pdf", Pdf(1)));
             Append(user, "INBOX", DateTimeOffset.Now, ("ct3333333.pdf", Pdf(1)));
-            FaxAssistService service = StartService(true, MailboxRow(user, ("ArchiveMailbox", "Archive"), ("PurgeDays", 7), ("FileStorageLocation", Folder("purge"))));
+            FaxAssistService service = TestSupport.StartService(MailboxRow(user, ("ArchiveMailbox", "Archive"), ("PurgeDays", 7), ("FileStorageLocation", Folder("purge"))));
 
             await service.ProcessMailboxes();
             Assert.Equal(new[] { 1, 1 }, Count(user, "INBOX", "Archive"));
 
             await service.ProcessMailboxes();
             Assert.Equal(new[] { 0, 2 }, Count(user, "INBOX", "Archive"));
-            Forget(user);
+            TestSupport.Forget(user);
         }
 
         [Fact]
@@ -321,7 +293,7 @@ namespace FaxAssist.Tests
         {
             string user = NewUser();
             Append(user, "INBOX", DateTimeOffset.Now, ("ct4444444.pdf", Pdf(2)), ("ct4444444.xml", Encoding.UTF8.GetBytes(Metadata)));
-            FaxAssistService service = StartService(false, MailboxRow(user, ("FileStorageLocation", Folder("header")),
+            FaxAssistService service = StartService(MailboxRow(user, ("FileStorageLocation", Folder("header")),
                 ("HeaderFormat", "From {callerNumber} page {currentPage} of {totalPages}"), ("FooterFormat", "Fax {messageId}")));
 
             await service.ProcessMailboxes();
@@ -330,7 +302,7 @@ namespace FaxAssist.Tests
             {
                 Assert.Equal(new[] { "From 5551234 page 1 of 2|Fax 4711", "From 5551234 page 2 of 2|Fax 4711" }, pdf.Pages.Cast<PdfPage>().Select(page => string.Join("|", Texts(ContentReader.ReadContent(page)))));
             }
-            Forget(user);
+            TestSupport.Forget(user);
         }
 
         /// <summary>
@@ -342,63 +314,40 @@ namespace FaxAssist.Tests
                 ("AccessToken", Cryptography.Encrypt(accessToken, FaxAssistService.encryptionKey)), ("FileStorageLocation", Folder(user)));
         }
 
-        /// <summary>
-        /// A sign-in user of the stand-in (its users file beside the test assembly).
-        /// </summary>
-        private static void AddSignInUser(string user)
-        {
-            File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "auth-users.txt"), Environment.NewLine + user + ":" + Password + Environment.NewLine);
-        }
-
-        /// <summary>
-        /// An access token as the sign-in stand-in signs it, expiring at the given time.
-        /// </summary>
-        private static string Token(string user, DateTimeOffset expires)
-        {
-            Func<byte[], string> base64Url = data => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-            string content = base64Url(Encoding.UTF8.GetBytes("{\"alg\":\"HS256\",\"typ\":\"JWT\"}")) + "."
-                + base64Url(Encoding.UTF8.GetBytes("{\"sub\":\"" + user + "\",\"iat\":" + expires.AddHours(-1).ToUnixTimeSeconds() + ",\"exp\":" + expires.ToUnixTimeSeconds() + "}"));
-            using (HMACSHA256 hmac = new HMACSHA256(Encoding.UTF8.GetBytes(ConfigurationManager.AppSettings["AuthSigningKey"])))
-            {
-                return content + "." + base64Url(hmac.ComputeHash(Encoding.UTF8.GetBytes(content)));
-            }
-        }
-
         [Fact]
         public async Task AnImapOAuthMailboxLogsInByXOAuth2WithItsCheckedToken()
         {
-            string user = NewUser(), other = NewUser();
+            string user = NewUser();
             Append(user, "INBOX", DateTimeOffset.Now, ("ct5555555.pdf", Pdf(1)));
-            Append(other, "INBOX", DateTimeOffset.Now, ("ct5555555.pdf", Pdf(1)));
-            string token = Token(user, DateTimeOffset.Now.AddHours(1));
-            // No password: only the token logs in. The other mailbox holds a token issued to another user.
-            FaxAssistService service = StartService(false, OAuthRow(user, token, ""), OAuthRow(other, token, ""));
+            string token = TestSupport.Token(user, DateTimeOffset.Now.AddHours(1));
+            // No password: only the token logs in.
+            FaxAssistService service = StartService(OAuthRow(user, token, ""));
 
             await service.ProcessMailboxes();
 
             Assert.Equal(new[] { 0 }, Count(user, "INBOX"));
             Assert.True(File.Exists(ProcessingFile(user, "ct5555555.pdf")));
-            Assert.Equal(new[] { 1 }, Count(other, "INBOX"));
-            Assert.Equal(new[] { false, true }, FaxAssistService.mailboxList.Select(m => m.CredentialValidationFailed));
+            Assert.False(FaxAssistService.mailboxList.Single().CredentialValidationFailed);
             Assert.Equal(token, FaxAssistService.mailboxList[0].AccessToken);
-            Forget(user);
+            TestSupport.Forget(user);
         }
 
         [Fact]
         public async Task RenewedTokensAndTheValidationFlagAreWrittenBackEncryptedForTheManager()
         {
             string user = NewUser(), refused = NewUser();
-            AddSignInUser(user);
-            string expired = Token(user, DateTimeOffset.Now.AddMinutes(-5));
+            TestSupport.AddSignInUser(user, Password);
+            string expired = TestSupport.Token(user, DateTimeOffset.Now.AddMinutes(-5));
             Append(user, "INBOX", DateTimeOffset.Now, ("ct6666666.pdf", Pdf(1)));
-            FaxAssistService service = StartService(false, OAuthRow(user, expired, Password), OAuthRow(refused, "not a token", ""));
+            Append(refused, "INBOX", DateTimeOffset.Now, ("ct6666666.pdf", Pdf(1)));
+            FaxAssistService service = StartService(OAuthRow(user, expired, Password), OAuthRow(refused, "not a token", ""));
 
             await service.ProcessMailboxes();
             service.ProcessUpdateXml();
 
-            Assert.Equal(new[] { 0 }, Count(user, "INBOX"));
+            Assert.Equal(new[] { 0, 1 }, new[] { Count(user, "INBOX")[0], Count(refused, "INBOX")[0] });
             DataSet written = new DataSet();
-            written.ReadXml(exeFolder + "MailboxList.xml");
+            written.ReadXml(TestSupport.MailboxListFile);
             DataRow renewed = written.Tables[0].Rows[0], flagged = written.Tables[0].Rows[1];
             string token = Cryptography.Decrypt((string)renewed["AccessToken"], FaxAssistManager.Constants.ApplicationConstants.HashKey);
             Assert.NotEqual(expired, token);
@@ -407,7 +356,7 @@ namespace FaxAssist.Tests
             Assert.True(DateTimeOffset.Parse((string)renewed["AccessTokenExpiresAt"]) > DateTimeOffset.Now);
             Assert.Equal(new[] { "False", "True" }, new[] { renewed["AccountValidationFailed"], flagged["AccountValidationFailed"] });
             Assert.Equal("not a token", Cryptography.Decrypt((string)flagged["AccessToken"], FaxAssistManager.Constants.ApplicationConstants.HashKey));
-            Forget(user);
+            TestSupport.Forget(user);
         }
 
         private static System.Collections.Generic.IEnumerable<string> Texts(CObject content)

@@ -1,11 +1,8 @@
 using System;
-using System.Configuration;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -14,7 +11,6 @@ using log4net;
 using log4net.Appender;
 using log4net.Core;
 using log4net.Repository.Hierarchy;
-using SQLRepository;
 using Xunit;
 
 namespace FaxAssist.Tests
@@ -36,7 +32,7 @@ namespace FaxAssist.Tests
         private static string NewStore(out string user)
         {
             user = "iws" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "auth-users.txt"), Environment.NewLine + user + ":pw-" + user + Environment.NewLine);
+            TestSupport.AddSignInUser(user, "pw-" + user);
             string store = NewFolder();
             Directory.CreateDirectory(Path.Combine(store, user));
             return store;
@@ -55,24 +51,11 @@ namespace FaxAssist.Tests
         }
 
         /// <summary>The mailbox of an InboundWS row as MailboxFactory builds it (signed in on the way).</summary>
-        private static async Task<Mailbox> NewMailbox(string user, string store, params string[] columnsAndValues)
+        private static async Task<Mailbox> NewMailbox(string user, string store, params (string Name, object Value)[] values)
         {
-            DataTable table = new DataTable("Mailbox");
-            List<object> row = new List<object> { "InboundWS", user, user, "pw-" + user, store, "true" };
-            foreach (string column in new[] { "MailboxType", "AccountName", "Username", "Password", "Server", "Enabled" }.Concat(columnsAndValues.Where((c, i) => i % 2 == 0)))
-            {
-                table.Columns.Add(column);
-            }
-            table.Columns.Add("IsSynced");
-            table.Rows.Add(row.Concat(columnsAndValues.Where((c, i) => i % 2 == 1)).ToArray());
-            Mailbox mailbox = (await MailboxFactory.GetMailboxList(table)).Single();
+            Mailbox mailbox = (await TestSupport.Mailboxes(TestSupport.MailboxRow("InboundWS", user, "pw-" + user, store, values))).Single();
             Assert.False(mailbox.CredentialValidationFailed);
             return mailbox;
-        }
-
-        private static DataRow[] Rows(string table, string user)
-        {
-            return DatabaseHelpers.ExecuteQuery("SELECT * FROM " + table + " WHERE Username = @p0", user).Rows.Cast<DataRow>().ToArray();
         }
 
         private static string[] FileNames(string folder)
@@ -116,30 +99,18 @@ namespace FaxAssist.Tests
         {
             string user;
             string store = NewStore(out user);
-            string file = Util.GetExecutionDirectory() + "MailboxList.xml";
-            Func<string, string, XElement> account = (name, password) => new XElement("Mailbox", new XElement("MailboxType", "InboundWS"),
-                new XElement("AccountName", name), new XElement("Username", user), new XElement("Password", password), new XElement("Server", store), new XElement("Enabled", "true"));
-            new XElement("NewDataSet", account("right", "pw-" + user), account("wrong", "not-" + user)).Save(file);
-            FaxAssistService service = new FaxAssistService();
-            try
-            {
-                service.Start();
-                ((Thread)typeof(FaxAssistService).GetField("processThread", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(service)).Join();
-                service.ProcessUpdateXml();
+            FaxAssistService service = TestSupport.StartService(TestSupport.MailboxRow("InboundWS", user, "pw-" + user, store, ("AccountName", "right")),
+                TestSupport.MailboxRow("InboundWS", user, "not-" + user, store, ("AccountName", "wrong")));
 
-                DataSet written = new DataSet();
-                written.ReadXml(file);
-                DataRow[] rows = written.Tables[0].Rows.Cast<DataRow>().ToArray();
-                Assert.Equal(new[] { "False", "True" }, rows.Select(r => r["AccountValidationFailed"]));
-                string token = Cryptography.Decrypt(rows[0]["AccessToken"].ToString(), FaxAssistService.encryptionKey);
-                Assert.True(await AuthenticationService.AuthenticationService.ValidateAccessToken(new AuthenticationService.UserAuthentication { Username = user, AccessToken = token }));
-                Assert.Equal("", Util.DBNullToString(rows[1]["AccessToken"]));
-            }
-            finally
-            {
-                typeof(FaxAssistService).GetMethod("OnStop", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, null);
-                File.Delete(file);
-            }
+            service.ProcessUpdateXml();
+
+            DataSet written = new DataSet();
+            written.ReadXml(TestSupport.MailboxListFile);
+            DataRow[] rows = written.Tables[0].Rows.Cast<DataRow>().ToArray();
+            Assert.Equal(new[] { "False", "True" }, rows.Select(r => r["AccountValidationFailed"]));
+            string token = Cryptography.Decrypt(rows[0]["AccessToken"].ToString(), FaxAssistService.encryptionKey);
+            Assert.True(await AuthenticationService.AuthenticationService.ValidateAccessToken(new AuthenticationService.UserAuthentication { Username = user, AccessToken = token }));
+            Assert.Equal("", Util.DBNullToString(rows[1]["AccessToken"]));
         }
 
         /// <summary>Holds the list call until the access token has expired, as when it expires in the middle of a fetch.</summary>
@@ -161,11 +132,6 @@ namespace FaxAssist.Tests
             }
         }
 
-        private static string Base64Url(byte[] data)
-        {
-            return Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        }
-
         [Fact]
         public async Task TokenRefusedByTheListSignsInAgainAndRetriesOnce()
         {
@@ -174,12 +140,9 @@ namespace FaxAssist.Tests
             AddItem(store, user, "r1");
             Mailbox mailbox = await NewMailbox(user, store);
             // A genuine token of the sign-in service that expires two seconds from now.
-            ExpireBeforeTheList hold = new ExpireBeforeTheList { Expires = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 2 };
-            string content = Base64Url(Encoding.UTF8.GetBytes("{\"alg\":\"HS256\",\"typ\":\"JWT\"}")) + "." + Base64Url(Encoding.UTF8.GetBytes("{\"sub\":\"" + user + "\",\"exp\":" + hold.Expires + "}"));
-            using (HMACSHA256 hmac = new HMACSHA256(Encoding.UTF8.GetBytes(ConfigurationManager.AppSettings["AuthSigningKey"])))
-            {
-                mailbox.AccessToken = content + "." + Base64Url(hmac.ComputeHash(Encoding.UTF8.GetBytes(content)));
-            }
+            DateTimeOffset expires = DateTimeOffset.UtcNow.AddSeconds(2);
+            ExpireBeforeTheList hold = new ExpireBeforeTheList { Expires = expires.ToUnixTimeSeconds() };
+            string token = mailbox.AccessToken = TestSupport.Token(user, expires);
             mailbox.IsTokenUpdated = false;
             Logger logger = (Logger)LogManager.GetLogger(typeof(IWSClient).Assembly, "IWSClient").Logger;
             ((Hierarchy)logger.Repository).Configured = true;
@@ -197,7 +160,7 @@ namespace FaxAssist.Tests
             Assert.True(hold.Held);
             Assert.Equal("r1", documents.Single().MessageId);
             Assert.True(mailbox.IsTokenUpdated);
-            Assert.False(mailbox.AccessToken.StartsWith(content));
+            Assert.NotEqual(token, mailbox.AccessToken);
         }
 
         [Fact]
@@ -210,19 +173,19 @@ namespace FaxAssist.Tests
             AddItem(store, user, "bb2", minutesAgo: 3);
             AddItem(store, user, "ccc3", minutesAgo: 2);
             AddItem(store, user, "voice4", "voice", 1);
-            Mailbox mailbox = await NewMailbox(user, store, "MaxMessages", "2", "FileStorageLocation", storage, "FileFormat", "{callerNumber}_{messageId}", "DoNotStoreMetaDataFile", "true");
+            Mailbox mailbox = await NewMailbox(user, store, ("MaxMessages", 2), ("FileStorageLocation", storage), ("FileFormat", "{callerNumber}_{messageId}"), ("DoNotStoreMetaDataFile", "true"));
             string[] names = { "5552_a1.pdf", "5553_bb2.pdf", "5554_ccc3.pdf" };
 
             await FetchAndDeliver(mailbox, processing =>
             {
                 Assert.Equal(names, FileNames(processing));
-                Assert.Equal(names, Rows("faxmanifest", user).Select(r => Path.GetFileName(r["FaxLocation"].ToString())).OrderBy(n => n));
+                Assert.Equal(names, TestSupport.Rows("faxmanifest", user).Select(r => Path.GetFileName(r["FaxLocation"].ToString())).OrderBy(n => n));
                 Assert.Equal(new[] { "voice4.wav", "voice4.xml" }, FileNames(Path.Combine(store, user)));
             });
 
             Assert.Equal(names, FileNames(storage));
-            Assert.Empty(Rows("faxmanifest", user));
-            Assert.Equal(new[] { "a1", "bb2", "ccc3" }, Rows("processedfaxes", user).Select(r => r["MessageId"].ToString()).OrderBy(n => n));
+            Assert.Empty(TestSupport.Rows("faxmanifest", user));
+            Assert.Equal(new[] { "a1", "bb2", "ccc3" }, TestSupport.Rows("processedfaxes", user).Select(r => r["MessageId"].ToString()).OrderBy(n => n));
         }
 
         [Fact]
@@ -232,7 +195,7 @@ namespace FaxAssist.Tests
             string store = NewStore(out user);
             string storage = NewFolder() + Path.DirectorySeparatorChar;
             AddItem(store, user, "m1");
-            Mailbox mailbox = await NewMailbox(user, store, "FileStorageLocation", storage);
+            Mailbox mailbox = await NewMailbox(user, store, ("FileStorageLocation", storage));
             UseMetadataTemplate(null, null);
 
             await FetchAndDeliver(mailbox, processing => Assert.Equal(new[] { "m1.pdf", "m1.xml" }, FileNames(processing)));

@@ -35,7 +35,8 @@ namespace FaxAssist.Tests
             string file = SqlHelper.GetDocumentFolderPath() + user + Path.DirectorySeparatorChar + "ct1234567.tif";
             string failed = SqlHelper.GetFailedFolderPath() + user + Path.DirectorySeparatorChar + "ct1234567.tif";
             DataTable dt = SqlHelper.GetDataTableSchema();
-            foreach (string output in new[] { "/out1/", "/out2/" })
+            string outputs = Path.Combine(Path.GetTempPath(), user) + Path.DirectorySeparatorChar;
+            foreach (string output in new[] { outputs + "out1/", outputs + "out2/" })
             {
                 DataRow dr = dt.NewRow();
                 dr[SqlHelper.usernameColName] = user;
@@ -74,13 +75,14 @@ namespace FaxAssist.Tests
             Assert.Empty(Rows(ManagerSqlHelper.GetFailedRecords(), user));
             Assert.Single(Rows(ManagerSqlHelper.GetProcessingRecords(), user));
             Assert.False(File.Exists(failed));
+            TestSupport.Forget(user);
         }
 
         [Fact]
         public async Task AccountsTheManagerMigratesAreReadByTheService()
         {
             // An earlier installation's list: a plain password and a token under the old encryption.
-            string file = Util.GetExecutionDirectory() + "MailboxList.xml";
+            string file = TestSupport.MailboxListFile;
             new XElement("NewDataSet", new XElement("Mailbox",
                 new XElement("MailboxType", "Imap"),
                 new XElement("Username", "fax@example.org"),

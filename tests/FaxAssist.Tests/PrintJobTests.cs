@@ -66,13 +66,7 @@ namespace FaxAssist.Tests
         /// </summary>
         private static async Task<string> QueueFaxForPrinter(string username, string printerName)
         {
-            DataTable table = new DataTable("Mailbox");
-            foreach (string column in new[] { "MailboxType", "AccountName", "Username", "Password", "Server", "Enabled", "IsSynced", "PrinterName" })
-            {
-                table.Columns.Add(column);
-            }
-            table.Rows.Add("Imap", username, username, "faxpass", "127.0.0.1", "true", null, printerName);
-            Mailbox mailbox = (await MailboxFactory.GetMailboxList(table)).Single();
+            Mailbox mailbox = (await TestSupport.Mailboxes(TestSupport.MailboxRow("Imap", username, "faxpass", "127.0.0.1", ("PrinterName", printerName)))).Single();
             Assert.True(mailbox.PrintDocument);
 
             SqlHelper.CreateDatabase();
@@ -88,23 +82,20 @@ namespace FaxAssist.Tests
             return destFile;
         }
 
-        private static DataRow Row(string table, string faxLocation)
-        {
-            return DatabaseHelpers.ExecuteQuery("SELECT * FROM " + table + " WHERE FaxLocation = @p0", faxLocation).Rows.Cast<DataRow>().SingleOrDefault();
-        }
-
         [Fact]
         public async Task FaxPrintsOnePagePerTiffPageToTheFileQueue()
         {
             string output = Environment.GetEnvironmentVariable("FAXASSIST_PRINT_OUTPUT");
             Assert.False(string.IsNullOrEmpty(output), "run under scripts/test.sh (CUPS_SERVER, FAXASSIST_PRINT_OUTPUT)");
             File.Delete(output);
-            string faxFile = await QueueFaxForPrinter("printuser", Environment.GetEnvironmentVariable("FAXASSIST_PRINTER"));
+            string user = "print" + Guid.NewGuid().ToString("N");
+            string faxFile = await QueueFaxForPrinter(user, Environment.GetEnvironmentVariable("FAXASSIST_PRINTER"));
 
             new FaxAssistService().ProcessRecievedFaxes();
 
-            Assert.Null(Row("faxmanifest", faxFile));
-            Assert.Equal(FAXSTATUS.Completed.ToString(), Row("processedfaxes", faxFile)["Status"]);
+            Assert.Empty(TestSupport.Rows("faxmanifest", user));
+            DataRow processed = TestSupport.Rows("processedfaxes", user).Single();
+            Assert.Equal(new object[] { FAXSTATUS.Completed.ToString(), faxFile }, new[] { processed["Status"], processed["FaxLocation"] });
             Assert.False(File.Exists(faxFile));
             for (int i = 0; i < 300 && (!File.Exists(output) || PendingJobs() != string.Empty); i++)
             {
@@ -122,20 +113,21 @@ namespace FaxAssist.Tests
             SqlHelper.maxAttempt = 2;
             try
             {
-                string faxFile = await QueueFaxForPrinter("noprinter", "NoSuchPrinter");
+                string user = "noprinter" + Guid.NewGuid().ToString("N");
+                string faxFile = await QueueFaxForPrinter(user, "NoSuchPrinter");
                 FaxAssistService service = new FaxAssistService();
 
                 service.ProcessRecievedFaxes();
-                DataRow pending = Row("faxmanifest", faxFile);
+                DataRow pending = TestSupport.Rows("faxmanifest", user).Single();
                 Assert.Equal(FAXSTATUS.Pending.ToString(), pending["Status"]);
                 Assert.Equal(1L, pending["AvailableAttempt"]);
                 Assert.EndsWith(" : NoSuchPrinter", (string)pending["Reason"]);
 
                 service.ProcessRecievedFaxes();
-                string failedFile = SqlHelper.GetFailedFolderPath() + "noprinter" + Path.DirectorySeparatorChar + Path.GetFileName(faxFile);
-                Assert.Null(Row("faxmanifest", faxFile));
-                DataRow failed = Row("failedfaxes", failedFile);
-                Assert.Equal(FAXSTATUS.Failed.ToString(), failed["Status"]);
+                string failedFile = SqlHelper.GetFailedFolderPath() + user + Path.DirectorySeparatorChar + Path.GetFileName(faxFile);
+                Assert.Empty(TestSupport.Rows("faxmanifest", user));
+                DataRow failed = TestSupport.Rows("failedfaxes", user).Single();
+                Assert.Equal(new object[] { FAXSTATUS.Failed.ToString(), failedFile }, new[] { failed["Status"], failed["FaxLocation"] });
                 Assert.Equal(0L, failed["AvailableAttempt"]);
                 Assert.True(File.Exists(failedFile));
                 Assert.False(File.Exists(faxFile));

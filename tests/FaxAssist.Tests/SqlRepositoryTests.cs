@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using SQLRepository;
@@ -8,8 +7,8 @@ using Xunit;
 namespace FaxAssist.Tests
 {
     /// <summary>
-    /// DatabaseHelpers through the calls the service's SqlHelper makes. The helpers remember
-    /// one database path, so tests that use it share the "DatabaseHelpers" collection.
+    /// DatabaseHelpers through the service's SqlHelper, on a new database of the test's own. The helpers
+    /// remember one database path, so tests that use it share the "DatabaseHelpers" collection.
     /// </summary>
     [Collection("DatabaseHelpers")]
     public class SqlRepositoryTests : IDisposable
@@ -21,29 +20,26 @@ namespace FaxAssist.Tests
             Directory.Delete(folder, true);
         }
 
-        private void StartService()
+        /// <summary>
+        /// The database as SqlHelper.CreateDatabase makes it beside the exe, here in the test's folder.
+        /// </summary>
+        private void CreateDatabase()
         {
-            // As SqlHelper.CreateDatabase and CreateTable do on every start.
-            Assert.True(DatabaseHelpers.CreateDatabase("faxrepository", folder + @"faxrepository\database"));
-            List<FaxFields> fields = new List<FaxFields> { new FaxFields { AutoIncrement = true, IsPrimary = true, FieldName = "FaxId", FieldType = "INTEGER" } };
-            foreach (string name in new[] { "MessageId", "Username", "FaxLocation", "OutputType", "AvailableAttempt", "ProcessedOn", "Status", "Reason" })
-            {
-                fields.Add(new FaxFields { FieldName = name, FieldType = name == "AvailableAttempt" ? "INTEGER" : "VARCHAR" });
-            }
-            Assert.True(DatabaseHelpers.CreateTable("faxmanifest", fields));
-            fields[0].AutoIncrement = false;
-            fields[0].IsPrimary = false;
-            Assert.True(DatabaseHelpers.CreateTable("processedfaxes", fields));
+            Assert.True(DatabaseHelpers.CreateDatabase(SqlHelper.databaseName, folder + @"faxrepository\database"));
         }
 
         [Fact]
         public void FaxRowsAreInsertedUpdatedAndMoved()
         {
-            StartService();
-            StartService();
+            // Twice, as every start of the service does.
+            for (int start = 0; start < 2; start++)
+            {
+                CreateDatabase();
+                Assert.True(SqlHelper.CreateTable());
+            }
             Assert.True(File.Exists(Path.Combine(folder, "faxrepository", "database", "faxrepository")));
 
-            DataTable insert = DatabaseHelpers.GetDataTableForDBTable("faxmanifest", false);
+            DataTable insert = SqlHelper.GetDataTableSchema();
             foreach (string user in new[] { "alice", "bob" })
             {
                 DataRow dr = insert.NewRow();
@@ -53,30 +49,31 @@ namespace FaxAssist.Tests
                 dr["Status"] = FAXSTATUS.Inprogress.ToString();
                 insert.Rows.Add(dr);
             }
-            Assert.True(DatabaseHelpers.InsertRecords("faxmanifest", insert));
+            Assert.True(SqlHelper.InsertDataTable(insert));
 
-            DataTable update = DatabaseHelpers.FetchRecordsFromTable("SELECT *,'' as Condition FROM faxmanifest WHERE Status='Inprogress' or Status='Pending'");
+            DataTable update = SqlHelper.GetDataTableToUpdate();
             Assert.Equal(new long[] { 1, 2 }, new[] { (long)update.Rows[0]["FaxId"], (long)update.Rows[1]["FaxId"] });
-            update.Rows[0]["Status"] = FAXSTATUS.Pending.ToString();
-            update.Rows[0]["AvailableAttempt"] = "9";
-            update.Rows[0]["Condition"] = "FaxId=1";
-            Assert.True(DatabaseHelpers.UpdateRecords(update, "Condition"));
+            SqlHelper.UpdateAttemptEntry(ref update, update.Rows[0], "no folder");
+            Assert.True(SqlHelper.UpdateDataTable(update));
 
-            Dictionary<string, object> values = new Dictionary<string, object> { { "Status", FAXSTATUS.Completed.ToString() }, { "ProcessedOn", "now" } };
-            Assert.True(DatabaseHelpers.MoveRecords("faxmanifest", "processedfaxes", "2", true, values));
+            Assert.True(SqlHelper.MoveProcessedFaxes(update.Rows[1]));
 
-            DataTable manifest = DatabaseHelpers.ExecuteQuery("SELECT FaxId, Username, Status, AvailableAttempt FROM faxmanifest");
+            DataTable manifest = DatabaseHelpers.ExecuteQuery("SELECT FaxId, Username, Status, AvailableAttempt, Reason FROM faxmanifest");
             Assert.Single(manifest.Rows);
-            Assert.Equal(new object[] { 1L, "alice", "Pending", 9L }, manifest.Rows[0].ItemArray);
+            Assert.Equal(new object[] { 1L, "alice", "Pending", 9L, "no folder" }, manifest.Rows[0].ItemArray);
             DataTable processed = DatabaseHelpers.FetchRecordsFromTable("SELECT FaxId, Username, Status, ProcessedOn FROM processedfaxes");
-            Assert.Equal(new object[] { 2L, "bob", "Completed", "now" }, processed.Rows[0].ItemArray);
+            Assert.Equal(new object[] { 2L, "bob", "Completed" }, new[] { processed.Rows[0][0], processed.Rows[0][1], processed.Rows[0][2] });
+            Assert.InRange(DateTime.Parse((string)processed.Rows[0]["ProcessedOn"]), DateTime.Now.AddMinutes(-1), DateTime.Now);
         }
 
         [Fact]
-        public void FailedQueryGivesNullSoTheFaxFileIsKept()
+        public void AFaxFileIsKeptWhenItsRowsCannotBeQueried()
         {
-            StartService();
-            Assert.Null(DatabaseHelpers.ExecuteQuery("SELECT * FROM faxmanifest WHERE NoSuchColumn = 'x'"));
+            CreateDatabase();
+            Assert.False(SqlHelper.CanDeleteFax("ct1234567.pdf"));
+
+            Assert.True(SqlHelper.CreateTable());
+            Assert.True(SqlHelper.CanDeleteFax("ct1234567.pdf"));
         }
     }
 }
