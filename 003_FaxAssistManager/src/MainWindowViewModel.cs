@@ -695,7 +695,6 @@ namespace FaxAssistManager
                         options.ArchiveMailbox = GetColumnValue("ArchiveMailbox", dataRow);
                         options.Domain = GetColumnValue("Domain", dataRow);
                         options.FailedMailbox = GetColumnValue("FailedMailbox", dataRow);
-                        accountinfo.ImapPort = GetColumnValue("ImapPort", dataRow);
                         String cachedAuthType = GetColumnValue("AuthType", dataRow);
 
                         if (!String.IsNullOrEmpty(cachedAuthType))
@@ -707,6 +706,7 @@ namespace FaxAssistManager
                             options.SelectedAuthType = (options.AuthType[0]);
                         }
                         accountinfo.UseSSL = (Common.DBNullToBoolean(GetColumnValue("UseSSL", dataRow), false));
+                        accountinfo.ImapPort = GetColumnValue("ImapPort", dataRow);
                     }
 
                     // Update Inbound WS equivalent Settings
@@ -2036,7 +2036,6 @@ namespace FaxAssistManager
                         options.ArchiveMailbox = GetColumnValue("ArchiveMailbox", dataRow);
                         options.Domain = GetColumnValue("Domain", dataRow);
                         options.FailedMailbox = GetColumnValue("FailedMailbox", dataRow);
-                        accountInfo.ImapPort = GetColumnValue("ImapPort", dataRow);
                         String cachedAuthType = GetColumnValue("AuthType", dataRow);
 
                         if (!String.IsNullOrEmpty(cachedAuthType))
@@ -2048,6 +2047,7 @@ namespace FaxAssistManager
                             options.SelectedAuthType = (options.AuthType[0]);
                         }
                         accountInfo.UseSSL = (Common.DBNullToBoolean(GetColumnValue("UseSSL", dataRow), false));
+                        accountInfo.ImapPort = GetColumnValue("ImapPort", dataRow);
                     }
 
                     PopulateAccessToken(dataRow, accountInfo);
@@ -2205,7 +2205,6 @@ namespace FaxAssistManager
                         options.ArchiveMailbox = GetColumnValue("ArchiveMailbox", dataRow);
                         options.Domain = GetColumnValue("Domain", dataRow);
                         options.FailedMailbox = GetColumnValue("FailedMailbox", dataRow);
-                        accountInfo.ImapPort = GetColumnValue("ImapPort", dataRow);
                         String cachedAuthType = GetColumnValue("AuthType", dataRow);
 
                         if (!String.IsNullOrEmpty(cachedAuthType))
@@ -2217,6 +2216,7 @@ namespace FaxAssistManager
                             options.SelectedAuthType = (options.AuthType[0]);
                         }
                         accountInfo.UseSSL = (Common.DBNullToBoolean(GetColumnValue("UseSSL", dataRow), false));
+                        accountInfo.ImapPort = GetColumnValue("ImapPort", dataRow);
                     }
 
                     // Update Inbound WS equivalent Settings

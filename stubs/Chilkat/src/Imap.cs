@@ -83,6 +83,8 @@ namespace Chilkat
             {
                 NetworkCredential credential = new NetworkCredential(login, password, Domain ?? "");
                 string method = (AuthMethod ?? "").Trim().ToUpperInvariant();
+                if (method == "DEFAULT")
+                    method = "";   // the server's default login, as with no AuthMethod
                 if (method == "LOGIN")
                     Client.AuthenticationMechanisms.Clear();   // with no SASL mechanism left MailKit sends the LOGIN command
                 else if (method != "" && !Client.AuthenticationMechanisms.Contains(method))
