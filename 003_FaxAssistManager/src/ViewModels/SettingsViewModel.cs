@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Configuration;
-using System.Linq;
 using FaxAssistManager.AppSettings;
 using FaxAssistManager.Controllers;
 using FaxAssistManager.Helpers;
@@ -13,8 +12,8 @@ namespace FaxAssistManager.ViewModels
 {
     /// <summary>
     /// Edits the service's application settings in its configuration file (FaxAssist.exe.config): the check
-    /// interval, the encoding of the metadata files, the attempts and days and the attachment name rule. The service reads them when it starts, so a running
-    /// service is restarted on request.
+    /// interval and the encoding of the metadata files. The service reads them when it starts, so a running service is
+    /// restarted on request.
     /// </summary>
     public class SettingsViewModel : BindableBase
     {
@@ -23,8 +22,6 @@ namespace FaxAssistManager.ViewModels
         private int checkInterval;
         private string defaultMetadataTemplateEncoding;
         private bool defaultMetadataTemplateEncodingIncludeByteOrderMark;
-        private bool strictAttachment;
-        private const string StrictAttachmentKey = "StrictAttachment";
 
         public SettingsViewModel()
         {
@@ -39,11 +36,6 @@ namespace FaxAssistManager.ViewModels
                 defaultMetadataTemplateEncoding = settings[Common.MetadataTemplateEncodingType]?.Value;
                 bool includeBom;
                 defaultMetadataTemplateEncodingIncludeByteOrderMark = !bool.TryParse(settings[Common.MetadataTemplateIncludeBOM]?.Value, out includeBom) || includeBom;
-                foreach (string key in ServiceSettings.Keys.ToList())
-                {
-                    ServiceSettings[key] = settings[key]?.Value ?? string.Empty;
-                }
-                strictAttachment = settings[StrictAttachmentKey] != null;
             }
             catch (Exception ex)
             {
@@ -79,25 +71,6 @@ namespace FaxAssistManager.ViewModels
             set { SetProperty(ref defaultMetadataTemplateEncodingIncludeByteOrderMark, value); }
         }
 
-        /// <summary>
-        /// The service's other whole-number settings by key, as its configuration file holds them; empty leaves the
-        /// service's default.
-        /// </summary>
-        public Dictionary<string, string> ServiceSettings { get; } = new Dictionary<string, string>
-        {
-            ["MaxAttempt"] = string.Empty,
-            ["MaxDaysToRetrieve"] = string.Empty,
-            ["MessageDownloadFailureMaxAttempts"] = string.Empty,
-            ["MessageDownloadFailureCoolOffPeriod"] = string.Empty
-        };
-
-        /// <summary>The service takes every attachment name while its StrictAttachment key is present at all.</summary>
-        public bool StrictAttachment
-        {
-            get { return strictAttachment; }
-            set { SetProperty(ref strictAttachment, value); }
-        }
-
         public DelegateCommand SaveCommand { get; }
 
         public DelegateCommand CloseCommand { get; }
@@ -111,13 +84,6 @@ namespace FaxAssistManager.ViewModels
         {
             try
             {
-                string notANumber = ServiceSettings.Keys.FirstOrDefault(key => ServiceSettings[key] != string.Empty && !int.TryParse(ServiceSettings[key], out int number));
-                if (notANumber != null)
-                {
-                    Messages.ShowErrorMessage(notANumber + " must be a whole number", false);
-                    return;
-                }
-
                 if (CheckInterval < Common.MinimumInterval)
                 {
                     Messages.ShowErrorMessage(string.Format("Check interval cannot be less than {0} seconds", Common.MinimumInterval), false);
@@ -128,11 +94,6 @@ namespace FaxAssistManager.ViewModels
                 bool intervalChanged = SetValue(configuration, Common.CheckInterval, CheckInterval.ToString());
                 bool settingsChanged = SetValue(configuration, Common.MetadataTemplateEncodingType, DefaultMetadataTemplateEncoding);
                 settingsChanged |= SetValue(configuration, Common.MetadataTemplateIncludeBOM, DefaultMetadataTemplateEncodingIncludeByteOrderMark.ToString());
-                foreach (KeyValuePair<string, string> setting in ServiceSettings)
-                {
-                    settingsChanged |= setting.Value == string.Empty ? RemoveValue(configuration, setting.Key) : SetValue(configuration, setting.Key, setting.Value);
-                }
-                settingsChanged |= StrictAttachment ? SetValue(configuration, StrictAttachmentKey, bool.TrueString) : RemoveValue(configuration, StrictAttachmentKey);
                 if (intervalChanged || settingsChanged)
                 {
                     log.InfoFormat("Saving the service's settings in {0}", configuration.FilePath);
@@ -172,17 +133,6 @@ namespace FaxAssistManager.ViewModels
             }
 
             element.Value = value;
-            return true;
-        }
-
-        private static bool RemoveValue(Configuration configuration, string key)
-        {
-            if (configuration.AppSettings.Settings[key] == null)
-            {
-                return false;
-            }
-
-            configuration.AppSettings.Settings.Remove(key);
             return true;
         }
 
