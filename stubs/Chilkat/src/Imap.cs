@@ -29,7 +29,7 @@ namespace Chilkat
         /// <summary>The Windows domain sent with NTLM.</summary>
         public string Domain { get; set; } = "";
 
-        /// <summary>"" (the best the server offers), LOGIN (the IMAP LOGIN command), PLAIN, NTLM, CRAM-MD5, XOAUTH2.</summary>
+        /// <summary>"" or DEFAULT (the best the server offers), LOGIN (the IMAP LOGIN command), PLAIN, NTLM, CRAM-MD5, XOAUTH2.</summary>
         public string AuthMethod { get; set; } = "";
 
         /// <summary>Seconds; 0 leaves MailKit's own timeout.</summary>
@@ -84,7 +84,7 @@ namespace Chilkat
                 NetworkCredential credential = new NetworkCredential(login, password, Domain ?? "");
                 string method = (AuthMethod ?? "").Trim().ToUpperInvariant();
                 if (method == "DEFAULT")
-                    method = "";   // the server's default login, as with no AuthMethod
+                    method = "";
                 if (method == "LOGIN")
                     Client.AuthenticationMechanisms.Clear();   // with no SASL mechanism left MailKit sends the LOGIN command
                 else if (method != "" && !Client.AuthenticationMechanisms.Contains(method))
