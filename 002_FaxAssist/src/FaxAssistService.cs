@@ -894,8 +894,11 @@ namespace FaxAssist
         {
             log.Debug("Entering OnStop");
 
-            //stop timer
-            timer.Enabled = false;
+            //stop timer; a start that stopped early (e.g. on low drive space) has none
+            if (timer != null)
+            {
+                timer.Enabled = false;
+            }
         }
 
         internal async System.Threading.Tasks.Task ProcessMailboxes()
@@ -1310,6 +1313,7 @@ namespace FaxAssist
             {
                 log.ErrorFormat("Error adding header/footer to tif for messageId: {0}, Exception message: {1}", faxDocument.MessageId, ex.Message);
                 log.Error("Exception Details", ex);
+                throw;
             }
             finally
             {
@@ -1342,7 +1346,7 @@ namespace FaxAssist
         /// <param name="faxDocument"></param>
         private static void AddHeaderFooterToPDF(Mailbox mailbox, FaxDocument faxDocument)
         {
-            string tempFilepath;
+            string tempFilepath = null;
             string headerString = string.Empty;
             string footerString = string.Empty;
 
@@ -1411,21 +1415,27 @@ namespace FaxAssist
 
                 log.Info("Reading back into fax document data contents of modified file");
                 faxDocument.DocumentFileData = File.ReadAllBytes(tempFilepath);
-
-                try
-                {
-                    log.InfoFormat("Cleaning up temporary file: {0}", tempFilepath);
-                    File.Delete(tempFilepath);
-                }
-                catch
-                {
-                    log.WarnFormat("Exception occurred while attempting to cleanup temporary file: {0}", tempFilepath);
-                }
             }
             catch (Exception ex)
             {
                 log.ErrorFormat("Error adding footer to pdf for messageId: {0}, Exception message: {1}", faxDocument.MessageId, ex.Message);
                 log.Error("Exception Details", ex);
+                throw;
+            }
+            finally
+            {
+                try
+                {
+                    if (File.Exists(tempFilepath))
+                    {
+                        log.InfoFormat("Cleaning up temporary file: {0}", tempFilepath);
+                        File.Delete(tempFilepath);
+                    }
+                }
+                catch
+                {
+                    log.WarnFormat("Exception occurred while attempting to cleanup temporary file: {0}", tempFilepath);
+                }
             }
         }
 
@@ -1485,7 +1495,7 @@ namespace FaxAssist
                         if (email == null)
                         {
                             log.Error("Unable to obtain email object.");
-                            return;
+                            continue;
                         }
 
                         log.Debug("Email From: " + email.FromAddress);
@@ -1670,6 +1680,14 @@ namespace FaxAssist
                             catch (Exception ex)
                             {
                                 log.Error("Error while processing request to add header/footer to pdf", ex);
+                                if (mailbox.StoreFile)
+                                {
+                                    mailbox.StoreFailed = true;
+                                }
+                                if (mailbox.PrintDocument)
+                                {
+                                    mailbox.PrintFailed = true;
+                                }
                                 continue;
                             }
 

@@ -661,10 +661,10 @@ namespace FaxAssist
             this.clientTimeZoneDisplayName = mailbox.ClientTimeZoneDisplayName;
             this.storeMetadataFile = mailbox.StoreMetadataFile;
 
-            // A message id that carries a page number marks a split document. The parse drops
-            // leading zeros, so "007" becomes "7", and a value above 32767 throws
-            // OverflowException.
-            Group pageNumber = Util.inboundMessageIdRegex.Match(messageId).Groups["currentPage"];
+            // A message id that carries a page number marks a split document; a missing one is
+            // taken as empty. The parse drops leading zeros, so "007" becomes "7", and a value
+            // above 32767 throws OverflowException.
+            Group pageNumber = Util.inboundMessageIdRegex.Match(MessageId).Groups["currentPage"];
             splitDocument = pageNumber.Success;
             if (splitDocument)
             {

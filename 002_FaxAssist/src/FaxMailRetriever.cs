@@ -34,12 +34,13 @@ namespace FaxAssist
 		}
 
 		/// <summary>
-		/// If the StrictAttachment key is present with any value, every file name is accepted. The
-		/// name pattern is checked only when the key is absent.
+		/// The name pattern is checked unless the StrictAttachment key is set to false; then every
+		/// file name is accepted.
 		/// </summary>
 		internal static bool IsValidAttachment(string fileName)
 		{
-			if (System.Configuration.ConfigurationManager.AppSettings["StrictAttachment"] == null)
+			bool strictAttachment;
+			if (!bool.TryParse(System.Configuration.ConfigurationManager.AppSettings["StrictAttachment"], out strictAttachment) || strictAttachment)
 			{
 				log.Info("Checking if attachment is valid.");
 				// This is an unanchored match, so any name that contains "ct" followed by seven

@@ -93,9 +93,9 @@ namespace FaxAssist
 
                         // Clear access token
                         getInboundItemList.CustomHeaders.Clear();
-                        // If the sign-in throws, the error is only logged. The first failed
-                        // response is kept and reported by the check below, so the method still
-                        // returns an empty list rather than throwing.
+                        // If the sign-in throws, the error is logged with its details. The first
+                        // failed response is kept and reported by the check below, so the method
+                        // still returns an empty list rather than throwing.
                         try
                         {
                             await ValidateCredentialsOAuth(mailbox);
@@ -106,7 +106,7 @@ namespace FaxAssist
                         }
                         catch (Exception exception)
                         {
-                            log.ErrorFormat("Error occured during obtaining new access token for the acount {0}", mailbox.Username, exception);
+                            log.Error(string.Format("Error occured during obtaining new access token for the acount {0}", mailbox.Username), exception);
                         }
                     }
 
@@ -260,11 +260,13 @@ namespace FaxAssist
                         // The delete goes through the private id-based overload, so it is not
                         // limited to documents marked processed. The message is removed from the
                         // server rather than left to fail again.
-                        DeleteFaxDocuments(mailbox, new List<string> { inboundItemId });
-                        // The entry is dropped only once the delete call returns without throwing;
-                        // if the delete throws, the entry stays and the delete is tried again on
-                        // the next pass.
-                        faxMessageListFailedToDownload.Remove(inboundItemId);
+                        // The entry is dropped only once the server has deleted the message; if
+                        // the delete fails or throws, the entry stays and the delete is tried
+                        // again on the next pass.
+                        if (DeleteFaxDocuments(mailbox, new List<string> { inboundItemId }))
+                        {
+                            faxMessageListFailedToDownload.Remove(inboundItemId);
+                        }
                     }
                     catch (Exception exception)
                     {
@@ -480,7 +482,7 @@ namespace FaxAssist
             }
         }
 
-        private static void DeleteFaxDocuments(Mailbox mailbox, List<string> itemsToRemove)
+        private static bool DeleteFaxDocuments(Mailbox mailbox, List<string> itemsToRemove)
         {
             try
             {
@@ -490,7 +492,7 @@ namespace FaxAssist
                 if (itemsToRemove.Count == 0)
                 {
                     log.InfoFormat("No FaxDocuments to be deleted");
-                    return;
+                    return true;
                 }
 
                 using (InboundWS removeInboundItemsList = new InboundWS())
@@ -517,7 +519,7 @@ namespace FaxAssist
                             log.ErrorFormat("Error Code: {0} Error Description {1}", error.ErrorCode, error.ErrorDescription);
                         }
 
-                        return;
+                        return false;
                     }
 
                     if (removeInboundItemsByIDResponse.FailureCount > 0)
@@ -555,7 +557,7 @@ namespace FaxAssist
                             }
                         }
 
-                        return;
+                        return false;
                     }
 
                     log.InfoFormat("Successfully deleted all FaxDocuments from server");
@@ -565,6 +567,7 @@ namespace FaxAssist
                         log.InfoFormat("Successfully deleted FaxDocument with MessageId: {0}", documentId);
                     }
                 }
+                return true;
             }
             finally
             {

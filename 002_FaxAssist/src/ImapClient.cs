@@ -229,8 +229,8 @@ namespace FaxAssist
 
                 if (string.IsNullOrEmpty(mailbox.Username))
                     throw new ArgumentNullException("mailbox.Username");
-                // Unlike GetEmails, this method does not validate or refresh the OAuth token. It
-                // logs in with whatever AccessToken the mailbox currently holds.
+                // As in GetEmails, the OAuth token is validated, and refreshed when it has expired,
+                // before the login below.
                 if (string.IsNullOrEmpty(mailbox.Password) && (mailbox.MailboxType != MailboxType.ImapOAuth))
                     throw new ArgumentNullException("mailbox.Password");
                 if (string.IsNullOrEmpty(mailbox.Server))
@@ -240,6 +240,12 @@ namespace FaxAssist
                 if (emailBundle.MessageCount < 1)
                 {
                     log.Warn("Message count was less than 1. Will not process request.");
+                    return;
+                }
+
+                if (!ValidateAccessToken(mailbox))
+                {
+                    log.WarnFormat("Access token validation failed for the user {0}", mailbox.Username);
                     return;
                 }
 
@@ -345,8 +351,7 @@ namespace FaxAssist
                 log.Debug("Entering ArchiveMessages");
                 if (string.IsNullOrEmpty(mailbox.Username))
                     throw new ArgumentNullException("mailbox.Username");
-                // Like DeleteInboxMessages, this method does not validate the OAuth token before
-                // logging in.
+                // Like DeleteInboxMessages, this method validates the OAuth token before logging in.
                 if (string.IsNullOrEmpty(mailbox.Password) && (mailbox.MailboxType != MailboxType.ImapOAuth))
                     throw new ArgumentNullException("mailbox.Password");
                 if (string.IsNullOrEmpty(mailbox.Server))
@@ -358,6 +363,12 @@ namespace FaxAssist
                 if (emailBundle.MessageCount < 1)
                 {
                     log.Warn("Message count was less than 1. Will not process request.");
+                    return;
+                }
+
+                if (!ValidateAccessToken(mailbox))
+                {
+                    log.WarnFormat("Access token validation failed for the user {0}", mailbox.Username);
                     return;
                 }
                 using (Imap imap = new Imap())
@@ -409,7 +420,7 @@ namespace FaxAssist
                             // can be compared with the folders that really exist on the server.
                             Mailboxes mailboxes = imap.ListMailboxes("", "*");
                             log.Info("Listing out folder list for diagnostic information");
-                            for (int i=0;i<mailboxes.Count;i++)
+                            for (int i=0;mailboxes != null && i<mailboxes.Count;i++)
                             {
                                 log.Info(mailboxes.GetName(i));
                             }

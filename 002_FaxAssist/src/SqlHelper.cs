@@ -284,8 +284,7 @@ namespace FaxAssist
                     InsertDetailsForStorage(ref dataTable, fileLocation, mailbox, faxDocument);
                 }
 
-                // The TIFF check only logs a warning; the printer row is still queued, so a
-                // non-TIFF attachment reaches the print step anyway.
+                // Only a TIFF gets a printer row.
                 if (mailbox.PrintDocument && !isMetadata)
                 {
                     // This is a substring match on the whole path, so ".tiff" and any path that
@@ -294,7 +293,10 @@ namespace FaxAssist
                     {
                         log.Warn("Attachment must be a TIFF image. Will not print document");
                     }
-                    InsertDetailsForPrinter(ref dataTable, fileLocation, mailbox, faxDocument);
+                    else
+                    {
+                        InsertDetailsForPrinter(ref dataTable, fileLocation, mailbox, faxDocument);
+                    }
                 }
 
                 log.Info("Fax details inserted successfully in the datatable");

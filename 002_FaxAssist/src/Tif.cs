@@ -157,6 +157,7 @@ namespace FaxAssist
                             graphic.FillRectangle(Brushes.White, footerRectangle);
                             graphic.DrawString(footer, myFont, Brushes.Black, footerRectangle, stringFormat);
                         }
+                        graphic.Dispose();
 
 
                         if (page == 1)
@@ -189,6 +190,8 @@ namespace FaxAssist
                 }
                 log.InfoFormat("Saving results to temporary destination file {0}", destinationFile);
             }
+            myFont.Dispose();
+            stringFormat.Dispose();
 
 
 

@@ -246,6 +246,8 @@ namespace FaxAssist
            
             finally
             {
+                font.Dispose();
+                sf.Dispose();
                 log.Debug("Exiting OnPrintPage Event");
             }  
         }

@@ -289,14 +289,19 @@ namespace FaxAssist.Tests
         }
 
         [Fact]
-        public async Task APdfFaxGetsTheHeaderAndFooterOfTheMailbox()
+        public async Task APdfFaxGetsTheHeaderAndFooterOfTheMailboxOrFailsItsMail()
         {
             string user = NewUser();
             Append(user, "INBOX", DateTimeOffset.Now, ("ct4444444.pdf", Pdf(2)), ("ct4444444.xml", Encoding.UTF8.GetBytes(Metadata)));
-            FaxAssistService service = StartService(MailboxRow(user, ("FileStorageLocation", Folder("header")),
+            Append(user, "INBOX", DateTimeOffset.Now, ("ct4444445.pdf", Encoding.ASCII.GetBytes("%PDF-1.4 no pages")), ("ct4444445.xml", Encoding.UTF8.GetBytes(Metadata)));
+            FaxAssistService service = StartService(MailboxRow(user, ("FileStorageLocation", Folder("header")), ("FailedMailbox", "Failed"),
                 ("HeaderFormat", "From {callerNumber} page {currentPage} of {totalPages}"), ("FooterFormat", "Fax {messageId}")));
 
             await service.ProcessMailboxes();
+
+            // The PDF that cannot be stamped is not stored unstamped: its mail moves to the failed mailbox.
+            Assert.False(File.Exists(ProcessingFile(user, "ct4444445.pdf")));
+            Assert.Equal(new[] { 0, 1 }, Count(user, "INBOX", "Failed"));
 
             using (PdfDocument pdf = PdfReader.Open(ProcessingFile(user, "ct4444444.pdf"), PdfDocumentOpenMode.Import))
             {

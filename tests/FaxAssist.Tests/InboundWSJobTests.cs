@@ -220,14 +220,19 @@ namespace FaxAssist.Tests
             string store = NewStore(out user);
             AddItem(store, user, "4711_page07", minutesAgo: 1);
             AddItem(store, user, "4712");
+            // A payload without its message id.
+            AddItem(store, user, "4710", minutesAgo: 2);
+            XElement payload = XElement.Load(Path.Combine(store, user, "4710.xml"));
+            payload.Element("messageId").Remove();
+            payload.Save(Path.Combine(store, user, "4710.xml"));
             Mailbox mailbox = await NewMailbox(user, store);
             UseMetadataTemplate("MetadataTemplate.txt", "%{MessageID};%{CurrentPage};%{SplitDocument}");
             try
             {
                 List<FaxDocument> documents = await IWSClient.GetFaxDocuments(mailbox);
 
-                Assert.Equal(new[] { "4711_page07;7;true", "4712;NA;false" }, documents.Select(d => d.Metadata));
-                Assert.Equal("4711_page07.txt", documents[0].MetadataFileName);
+                Assert.Equal(new[] { ";NA;false", "4711_page07;7;true", "4712;NA;false" }, documents.Select(d => d.Metadata));
+                Assert.Equal("4711_page07.txt", documents[1].MetadataFileName);
             }
             finally
             {

@@ -139,6 +139,20 @@ namespace FaxAssist.Tests
             }
         }
 
+        [Fact]
+        public async Task OnlyATiffAttachmentGetsAPrinterRow()
+        {
+            Mailbox mailbox = (await TestSupport.Mailboxes(TestSupport.MailboxRow("Imap", "printrule", "faxpass", "127.0.0.1", ("PrinterName", "FaxPrinter")))).Single();
+            SqlHelper.CreateDatabase();
+            SqlHelper.CreateTable();
+            DataTable insert = SqlHelper.GetDataTableSchema();
+
+            Assert.True(SqlHelper.InsertImapFaxDetails(ref insert, "ct1234567.pdf", mailbox, null));
+            Assert.True(SqlHelper.InsertImapFaxDetails(ref insert, "ct1234567.tif", mailbox, null));
+
+            Assert.Equal(new object[] { "ct1234567.tif" }, insert.Rows.Cast<DataRow>().Select(r => r[SqlHelper.faxLocColName]));
+        }
+
         private static string PendingJobs()
         {
             using (Process lpstat = Process.Start(new ProcessStartInfo("lpstat", "-o") { RedirectStandardOutput = true, UseShellExecute = false }))

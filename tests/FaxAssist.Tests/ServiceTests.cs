@@ -39,6 +39,13 @@ namespace FaxAssist.Tests
         }
 
         [Fact]
+        public void AStartEndedBeforeItsTimerStopsCleanly()
+        {
+            // As Start does on low drive space.
+            new FaxAssistService().Stop();
+        }
+
+        [Fact]
         public async Task PasswordsOf23CharactersOrFewerArePlainText()
         {
             string plain = new string('p', 23);
