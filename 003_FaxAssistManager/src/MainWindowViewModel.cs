@@ -3013,6 +3013,10 @@ namespace FaxAssistManager
                 log.Error("Error while validating IMAP account");
 
                 log.Error("Error Details", excep);
+
+                faxAccount.AccountValidationFailed = true;
+
+                userValidationErrorMsg = "Credentials Validation Failed";
             }
         }
 

@@ -267,17 +267,16 @@ namespace FaxAssistManager
             get
             {
                 // Matching ignores case. Any text not matched, including null from
-                // PopulateMailboxType with Unknown, maps to Unknown; a null value makes this
-                // Equals call throw.
-                if (this.selectedMailboxType.Equals(FaxAssistManager.Common.MailboxTypeNameImap, StringComparison.InvariantCultureIgnoreCase))
+                // PopulateMailboxType with Unknown, maps to Unknown.
+                if (string.Equals(this.selectedMailboxType, FaxAssistManager.Common.MailboxTypeNameImap, StringComparison.InvariantCultureIgnoreCase))
                 {
                     return FaxAssistManager.MailboxType.Imap;
                 }
-                else if (this.selectedMailboxType.Equals(AuthenticationService.ConfigSettings.ImapSettings.ImapOAuthDisplayName, StringComparison.InvariantCultureIgnoreCase))
+                else if (string.Equals(this.selectedMailboxType, AuthenticationService.ConfigSettings.ImapSettings.ImapOAuthDisplayName, StringComparison.InvariantCultureIgnoreCase))
                 {
                     return FaxAssistManager.MailboxType.ImapOAuth;
                 }
-                else if (this.selectedMailboxType.Equals(FaxAssistManager.Common.MailboxTypeNameIWS, StringComparison.InvariantCultureIgnoreCase))
+                else if (string.Equals(this.selectedMailboxType, FaxAssistManager.Common.MailboxTypeNameIWS, StringComparison.InvariantCultureIgnoreCase))
                 {
                     return FaxAssistManager.MailboxType.InboundWebService;
                 }

@@ -118,7 +118,8 @@ namespace FaxAssistManager
             {
                 this.fileToPrint = value;
                 // The setter loads the image eagerly, so a bad path throws from the constructor.
-                // Any image loaded earlier is replaced without being disposed.
+                // Any image loaded earlier is disposed first, releasing its file.
+                this.tiffImage?.Dispose();
                 this.tiffImage = Image.FromFile(this.fileToPrint);
 
                 this.frameDimension = new FrameDimension(this.tiffImage.FrameDimensionsList[0]);

@@ -79,6 +79,14 @@ namespace FaxAssist.Tests
         }
 
         [Fact]
+        public void AccountChecksOnTypeAndAddress()
+        {
+            Assert.Equal(FaxAssistManager.MailboxType.Unknown, new FaxAssistManager.AccountInfo { SelectedMailboxType = null }.TypeOfMailboxSelected);
+            Assert.True(FaxAssistManager.Helpers.Util.IsValidEmail("Fax.User@Example.ORG"));
+            Assert.False(FaxAssistManager.Helpers.Util.IsValidEmail("send to fax@example.org now"));
+        }
+
+        [Fact]
         public async Task AccountsTheManagerMigratesAreReadByTheService()
         {
             // An earlier installation's list: a plain password and a token under the old encryption.

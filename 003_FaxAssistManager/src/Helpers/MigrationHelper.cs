@@ -209,11 +209,13 @@ namespace FaxAssistManager.Helpers
                         DirectoryInfo backupFolder = new DirectoryInfo(sBackupFolder);
                         if (!isMigrated || fileInfo.DirectoryName.ToString().ToLower() != backupFolder.Parent.FullName.ToString().ToLower())
                         {
+                            // A backup of an earlier run is replaced.
+                            File.Delete(sBackupFolder + @"\" + fileInfo.Name + ".backup");
                             File.Move(file, sBackupFolder + @"\" + fileInfo.Name + ".backup");
                         }
                         else
                         {
-                            File.Copy(file, sBackupFolder + @"\" + fileInfo.Name + ".backup");
+                            File.Copy(file, sBackupFolder + @"\" + fileInfo.Name + ".backup", true);
 
                         }
                     }

@@ -22,52 +22,61 @@ namespace FaxAssistManager.Helpers
             Int64 accountId;
             SqlConnection sqlConnection;
             SqlHelper.OpenConnection(out sqlConnection);
-            sql = "SELECT ID FROM Mailbox WHERE AccountName = @AccountName";
-            SqlCommand cmd = new SqlCommand(sql, sqlConnection);
-            cmd.Parameters.Add(new SqlParameter("AccountName", mb.OldAccountName ?? String.Empty));
-            Object t = cmd.ExecuteScalar();
-            accountId = Convert.ToInt64(t);
-            sql = "UPDATE [dbo].[Mailbox] SET [MailboxType]=@MailboxType,[ForwardTiff]=@ForwardTiff,[ImapPort]=@ImapPort,[AccountName]=@AccountName,[ArchiveMailbox]=@ArchiveMailbox,[AuthType]=@AuthType,[Domain]=@Domain,[Password]=@EncryptedPassword,[PrinterName]=@PrinterName,[PurgeDays]=@PurgeDays,[MaxMessages]=@MaxMessages,[Server]=@Server,[UseSSL]=@EnableSSL,[Username]=@Username,[HeaderFormat]=@HeaderFormat,[FooterFormat]=@FooterFormat,[FileStorageLocation]=@FileStorageLocation WHERE AccountName=@OldAccountName";
-            cmd.CommandText = sql;
-            cmd.Parameters.Clear();
-            cmd.Parameters.Add(new SqlParameter("OldAccountName", mb.OldAccountName));
-            cmd.Parameters.Add(new SqlParameter("MailboxType", mb.MailboxType));
-            cmd.Parameters.Add(new SqlParameter("ForwardTiff", mb.ForwardTiff));
-            cmd.Parameters.Add(new SqlParameter("ImapPort", mb.ImapPort == null ? "" : mb.ImapPort));
-            cmd.Parameters.Add(new SqlParameter("AccountName", mb.AccountName));
-            cmd.Parameters.Add(new SqlParameter("ArchiveMailbox", mb.ArchiveMailbox == null ? "" : mb.ArchiveMailbox));
-            cmd.Parameters.Add(new SqlParameter("AuthType", mb.AuthType == null ? "" : mb.AuthType));
-            cmd.Parameters.Add(new SqlParameter("Domain", mb.Domain == null ? "" : mb.Domain));
-            cmd.Parameters.Add(new SqlParameter("EncryptedPassword", mb.EncryptedPassword == null ? "" : mb.EncryptedPassword));
-            cmd.Parameters.Add(new SqlParameter("PrinterName", mb.PrinterName));
-            cmd.Parameters.Add(new SqlParameter("PurgeDays", mb.PurgeFailedFaxDays == null ? 7 : mb.PurgeFailedFaxDays));
-            cmd.Parameters.Add(new SqlParameter("MaxMessages", mb.TryGetNewFaxCount == null ? 20 : mb.TryGetNewFaxCount));
-            cmd.Parameters.Add(new SqlParameter("Server", mb.Server));
-            cmd.Parameters.Add(new SqlParameter("EnableSSL", mb.UseSsl));
-            cmd.Parameters.Add(new SqlParameter("Username", mb.Username));
-            cmd.Parameters.Add(new SqlParameter("HeaderFormat", mb.HeaderFormat == null ? "" : mb.HeaderFormat));
-            cmd.Parameters.Add(new SqlParameter("FooterFormat", mb.FooterFormat == null ? "" : mb.FooterFormat));
-            cmd.Parameters.Add(new SqlParameter("FileStorageLocation", mb.FileStorageLocation == null ? "" : mb.FileStorageLocation));
-            cmd.ExecuteNonQuery();
-
-            sql = "DELETE FROM [MailboxFlag] WHERE MailboxID=@accountId";
-            cmd.CommandText = sql;
-            cmd.Parameters.Clear();
-            cmd.Parameters.Add(new SqlParameter("accountId", accountId));
-            cmd.ExecuteNonQuery();
-
-            if (mb.IsFailedFaxArchived)
+            try
             {
-                sql = "INSERT INTO [MailboxFlag](MailboxID,Flag,Value) VALUES (@MailboxID,@Flag,@Value)";
+                sql = "SELECT ID FROM Mailbox WHERE AccountName = @AccountName";
+                SqlCommand cmd = new SqlCommand(sql, sqlConnection);
+                cmd.Parameters.Add(new SqlParameter("AccountName", mb.OldAccountName ?? String.Empty));
+                Object t = cmd.ExecuteScalar();
+                if (t == null)
+                {
+                    throw new InvalidOperationException("No mailbox named " + mb.OldAccountName);
+                }
+                accountId = Convert.ToInt64(t);
+                sql = "UPDATE [dbo].[Mailbox] SET [MailboxType]=@MailboxType,[ForwardTiff]=@ForwardTiff,[ImapPort]=@ImapPort,[AccountName]=@AccountName,[ArchiveMailbox]=@ArchiveMailbox,[AuthType]=@AuthType,[Domain]=@Domain,[Password]=@EncryptedPassword,[PrinterName]=@PrinterName,[PurgeDays]=@PurgeDays,[MaxMessages]=@MaxMessages,[Server]=@Server,[UseSSL]=@EnableSSL,[Username]=@Username,[HeaderFormat]=@HeaderFormat,[FooterFormat]=@FooterFormat,[FileStorageLocation]=@FileStorageLocation WHERE AccountName=@OldAccountName";
                 cmd.CommandText = sql;
                 cmd.Parameters.Clear();
-                cmd.Parameters.Add(new SqlParameter("MailboxID", accountId));
-                cmd.Parameters.Add(new SqlParameter("Flag", MailboxFlags.Failed));
-                cmd.Parameters.Add(new SqlParameter("Value", "True"));
+                cmd.Parameters.Add(new SqlParameter("OldAccountName", mb.OldAccountName ?? String.Empty));
+                cmd.Parameters.Add(new SqlParameter("MailboxType", mb.MailboxType));
+                cmd.Parameters.Add(new SqlParameter("ForwardTiff", mb.ForwardTiff));
+                cmd.Parameters.Add(new SqlParameter("ImapPort", mb.ImapPort == null ? "" : mb.ImapPort));
+                cmd.Parameters.Add(new SqlParameter("AccountName", mb.AccountName));
+                cmd.Parameters.Add(new SqlParameter("ArchiveMailbox", mb.ArchiveMailbox == null ? "" : mb.ArchiveMailbox));
+                cmd.Parameters.Add(new SqlParameter("AuthType", mb.AuthType == null ? "" : mb.AuthType));
+                cmd.Parameters.Add(new SqlParameter("Domain", mb.Domain == null ? "" : mb.Domain));
+                cmd.Parameters.Add(new SqlParameter("EncryptedPassword", mb.EncryptedPassword == null ? "" : mb.EncryptedPassword));
+                cmd.Parameters.Add(new SqlParameter("PrinterName", mb.PrinterName));
+                cmd.Parameters.Add(new SqlParameter("PurgeDays", mb.PurgeFailedFaxDays == null ? 7 : mb.PurgeFailedFaxDays));
+                cmd.Parameters.Add(new SqlParameter("MaxMessages", mb.TryGetNewFaxCount == null ? 20 : mb.TryGetNewFaxCount));
+                cmd.Parameters.Add(new SqlParameter("Server", mb.Server));
+                cmd.Parameters.Add(new SqlParameter("EnableSSL", mb.UseSsl));
+                cmd.Parameters.Add(new SqlParameter("Username", mb.Username));
+                cmd.Parameters.Add(new SqlParameter("HeaderFormat", mb.HeaderFormat == null ? "" : mb.HeaderFormat));
+                cmd.Parameters.Add(new SqlParameter("FooterFormat", mb.FooterFormat == null ? "" : mb.FooterFormat));
+                cmd.Parameters.Add(new SqlParameter("FileStorageLocation", mb.FileStorageLocation == null ? "" : mb.FileStorageLocation));
                 cmd.ExecuteNonQuery();
-            }
 
-            CloseConnection(ref sqlConnection);
+                sql = "DELETE FROM [MailboxFlag] WHERE MailboxID=@accountId";
+                cmd.CommandText = sql;
+                cmd.Parameters.Clear();
+                cmd.Parameters.Add(new SqlParameter("accountId", accountId));
+                cmd.ExecuteNonQuery();
+
+                if (mb.IsFailedFaxArchived)
+                {
+                    sql = "INSERT INTO [MailboxFlag](MailboxID,Flag,Value) VALUES (@MailboxID,@Flag,@Value)";
+                    cmd.CommandText = sql;
+                    cmd.Parameters.Clear();
+                    cmd.Parameters.Add(new SqlParameter("MailboxID", accountId));
+                    cmd.Parameters.Add(new SqlParameter("Flag", MailboxFlags.Failed));
+                    cmd.Parameters.Add(new SqlParameter("Value", "True"));
+                    cmd.ExecuteNonQuery();
+                }
+            }
+            finally
+            {
+                CloseConnection(ref sqlConnection);
+            }
         }
 
 
@@ -78,42 +87,48 @@ namespace FaxAssistManager.Helpers
             Int64 accountId;
             SqlConnection sqlConnection;
             SqlHelper.OpenConnection(out sqlConnection);
-            sql = "INSERT INTO[dbo].[Mailbox]([MailboxType],[ForwardTiff],[ImapPort],[AccountName],[ArchiveMailbox],[AuthType],[Domain],[Password],[PrinterName],[PurgeDays],[MaxMessages],[Server],[UseSSL],[Username],[HeaderFormat],[FooterFormat],[FileStorageLocation]) VALUES(@MailboxType,@ForwardTiff,@ImapPort,@AccountName,@ArchiveMailbox,@AuthType,@Domain,@Password,@PrinterName,@PurgeDays,@MaxMessages,@Server,@EnableSSL,@Username,@HeaderFormat,@FooterFormat,@FileStorageLocation);SELECT CAST(SCOPE_IDENTITY() AS BIGINT)";
-            SqlCommand cmd = new SqlCommand(sql, sqlConnection);
-
-            cmd.Parameters.Add(new SqlParameter("MailboxType", mb.MailboxType));
-            cmd.Parameters.Add(new SqlParameter("ForwardTiff", mb.ForwardTiff));
-            cmd.Parameters.Add(new SqlParameter("ImapPort", mb.ImapPort == null ? "" : mb.ImapPort));
-            cmd.Parameters.Add(new SqlParameter("AccountName", mb.AccountName));
-            cmd.Parameters.Add(new SqlParameter("ArchiveMailbox", mb.ArchiveMailbox == null ? "" : mb.ArchiveMailbox));
-            cmd.Parameters.Add(new SqlParameter("AuthType", mb.AuthType == null ? "" : mb.AuthType));
-            cmd.Parameters.Add(new SqlParameter("Domain", mb.Domain == null ? "" : mb.Domain));
-            cmd.Parameters.Add(new SqlParameter("Password", mb.EncryptedPassword == null ? "" : mb.EncryptedPassword));
-            cmd.Parameters.Add(new SqlParameter("PrinterName", mb.PrinterName));
-            cmd.Parameters.Add(new SqlParameter("PurgeDays", mb.PurgeFailedFaxDays == null ? 7 : mb.PurgeFailedFaxDays));
-            cmd.Parameters.Add(new SqlParameter("MaxMessages", mb.TryGetNewFaxCount == null ? 20 : mb.TryGetNewFaxCount));
-            cmd.Parameters.Add(new SqlParameter("Server", mb.Server));
-            cmd.Parameters.Add(new SqlParameter("EnableSSL", mb.UseSsl));
-            cmd.Parameters.Add(new SqlParameter("Username", mb.Username));
-            cmd.Parameters.Add(new SqlParameter("HeaderFormat", mb.HeaderFormat == null ? "" : mb.HeaderFormat));
-            cmd.Parameters.Add(new SqlParameter("FooterFormat", mb.FooterFormat == null ? "" : mb.FooterFormat));
-            cmd.Parameters.Add(new SqlParameter("FileStorageLocation", mb.FileStorageLocation == null ? "" : mb.FileStorageLocation));
-
-
-            Object t = cmd.ExecuteScalar();
-            accountId = Convert.ToInt64(t);
-
-            if (mb.IsFailedFaxArchived)
+            try
             {
-                sql = "INSERT INTO [MailboxFlag](MailboxID,Flag,Value) VALUES (@MailboxID,@Flag,@Value)";
-                cmd.CommandText = sql;
-                cmd.Parameters.Clear();
-                cmd.Parameters.Add(new SqlParameter("MailboxID", accountId));
-                cmd.Parameters.Add(new SqlParameter("Flag", MailboxFlags.Failed));
-                cmd.Parameters.Add(new SqlParameter("Value", "True"));
-                cmd.ExecuteNonQuery();
+                sql = "INSERT INTO[dbo].[Mailbox]([MailboxType],[ForwardTiff],[ImapPort],[AccountName],[ArchiveMailbox],[AuthType],[Domain],[Password],[PrinterName],[PurgeDays],[MaxMessages],[Server],[UseSSL],[Username],[HeaderFormat],[FooterFormat],[FileStorageLocation]) VALUES(@MailboxType,@ForwardTiff,@ImapPort,@AccountName,@ArchiveMailbox,@AuthType,@Domain,@Password,@PrinterName,@PurgeDays,@MaxMessages,@Server,@EnableSSL,@Username,@HeaderFormat,@FooterFormat,@FileStorageLocation);SELECT CAST(SCOPE_IDENTITY() AS BIGINT)";
+                SqlCommand cmd = new SqlCommand(sql, sqlConnection);
+
+                cmd.Parameters.Add(new SqlParameter("MailboxType", mb.MailboxType));
+                cmd.Parameters.Add(new SqlParameter("ForwardTiff", mb.ForwardTiff));
+                cmd.Parameters.Add(new SqlParameter("ImapPort", mb.ImapPort == null ? "" : mb.ImapPort));
+                cmd.Parameters.Add(new SqlParameter("AccountName", mb.AccountName));
+                cmd.Parameters.Add(new SqlParameter("ArchiveMailbox", mb.ArchiveMailbox == null ? "" : mb.ArchiveMailbox));
+                cmd.Parameters.Add(new SqlParameter("AuthType", mb.AuthType == null ? "" : mb.AuthType));
+                cmd.Parameters.Add(new SqlParameter("Domain", mb.Domain == null ? "" : mb.Domain));
+                cmd.Parameters.Add(new SqlParameter("Password", mb.EncryptedPassword == null ? "" : mb.EncryptedPassword));
+                cmd.Parameters.Add(new SqlParameter("PrinterName", mb.PrinterName));
+                cmd.Parameters.Add(new SqlParameter("PurgeDays", mb.PurgeFailedFaxDays == null ? 7 : mb.PurgeFailedFaxDays));
+                cmd.Parameters.Add(new SqlParameter("MaxMessages", mb.TryGetNewFaxCount == null ? 20 : mb.TryGetNewFaxCount));
+                cmd.Parameters.Add(new SqlParameter("Server", mb.Server));
+                cmd.Parameters.Add(new SqlParameter("EnableSSL", mb.UseSsl));
+                cmd.Parameters.Add(new SqlParameter("Username", mb.Username));
+                cmd.Parameters.Add(new SqlParameter("HeaderFormat", mb.HeaderFormat == null ? "" : mb.HeaderFormat));
+                cmd.Parameters.Add(new SqlParameter("FooterFormat", mb.FooterFormat == null ? "" : mb.FooterFormat));
+                cmd.Parameters.Add(new SqlParameter("FileStorageLocation", mb.FileStorageLocation == null ? "" : mb.FileStorageLocation));
+
+
+                Object t = cmd.ExecuteScalar();
+                accountId = Convert.ToInt64(t);
+
+                if (mb.IsFailedFaxArchived)
+                {
+                    sql = "INSERT INTO [MailboxFlag](MailboxID,Flag,Value) VALUES (@MailboxID,@Flag,@Value)";
+                    cmd.CommandText = sql;
+                    cmd.Parameters.Clear();
+                    cmd.Parameters.Add(new SqlParameter("MailboxID", accountId));
+                    cmd.Parameters.Add(new SqlParameter("Flag", MailboxFlags.Failed));
+                    cmd.Parameters.Add(new SqlParameter("Value", "True"));
+                    cmd.ExecuteNonQuery();
+                }
             }
-            CloseConnection(ref sqlConnection);
+            finally
+            {
+                CloseConnection(ref sqlConnection);
+            }
         }
 
         static void OpenConnection(out SqlConnection pSQLConnection)
@@ -138,12 +153,17 @@ namespace FaxAssistManager.Helpers
                 string sql;
                 SqlConnection sqlConnection;
                 SqlHelper.OpenConnection(out sqlConnection);
-
-                sql = "DELETE FROM Mailbox WHERE AccountName = @AccountName";
-                SqlCommand cmd = new SqlCommand(sql, sqlConnection);
-                cmd.Parameters.Add(new SqlParameter("AccountName", mf.AccountName ?? String.Empty));
-                cmd.ExecuteNonQuery();
-                CloseConnection(ref sqlConnection);
+                try
+                {
+                    sql = "DELETE FROM Mailbox WHERE AccountName = @AccountName";
+                    SqlCommand cmd = new SqlCommand(sql, sqlConnection);
+                    cmd.Parameters.Add(new SqlParameter("AccountName", mf.AccountName ?? String.Empty));
+                    cmd.ExecuteNonQuery();
+                }
+                finally
+                {
+                    CloseConnection(ref sqlConnection);
+                }
             }
         }
 
@@ -151,8 +171,14 @@ namespace FaxAssistManager.Helpers
         {
             SqlConnection sqlConnection;
             SqlHelper.OpenConnection(out sqlConnection);
-            SchemaValidator validator = new SchemaValidator(sender, sqlConnection);
-            CloseConnection(ref sqlConnection);
+            try
+            {
+                SchemaValidator validator = new SchemaValidator(sender, sqlConnection);
+            }
+            finally
+            {
+                CloseConnection(ref sqlConnection);
+            }
         }
 
         public static Dictionary<string, string> GetCommonSettings(string key = null)
@@ -161,40 +187,48 @@ namespace FaxAssistManager.Helpers
             string sql;
             SqlConnection sqlConnection;
             SqlHelper.OpenConnection(out sqlConnection);
-
-            sql = "SELECT * FROM [Settings] WHERE [Type]=@Type";
-            if (key != null)
-                sql = sql + " AND [Key]=@Key";
-            SqlCommand cmd = new SqlCommand(sql,sqlConnection);
-            cmd.Parameters.Clear();
-            cmd.Parameters.Add(new SqlParameter("Type", SqlConfigSettings.SqlCommonType));
-            if (key != null)
-                cmd.Parameters.Add(new SqlParameter("Key", key));
-
-            SqlDataReader reader = cmd.ExecuteReader();
-            if (reader.Read())
+            try
             {
-                commonSettings.Add("WebServiceServer", reader["Value"].ToString());
+                sql = "SELECT * FROM [Settings] WHERE [Type]=@Type";
+                if (key != null)
+                    sql = sql + " AND [Key]=@Key";
+                SqlCommand cmd = new SqlCommand(sql,sqlConnection);
+                cmd.Parameters.Clear();
+                cmd.Parameters.Add(new SqlParameter("Type", SqlConfigSettings.SqlCommonType));
+                if (key != null)
+                    cmd.Parameters.Add(new SqlParameter("Key", key));
 
-                Object srno = reader["G2RegID"];
-                AuthenticationService.ConfigSettings.PhaxioAccountSerialNumber = srno == null ? null : Convert.ToString(srno);
+                using (SqlDataReader reader = cmd.ExecuteReader())
+                {
+                    if (reader.Read())
+                    {
+                        commonSettings.Add("WebServiceServer", reader["Value"].ToString());
 
-                Object stdVsPro = reader["IsPro"];
-                AuthenticationService.ConfigSettings.IsPhaxioPro = stdVsPro == null ? false : Convert.ToBoolean(stdVsPro);
+                        Object srno = reader["G2RegID"];
+                        AuthenticationService.ConfigSettings.PhaxioAccountSerialNumber = srno == null || srno == DBNull.Value ? null : Convert.ToString(srno);
+
+                        Object stdVsPro = reader["IsPro"];
+                        AuthenticationService.ConfigSettings.IsPhaxioPro = stdVsPro == null || stdVsPro == DBNull.Value ? false : Convert.ToBoolean(stdVsPro);
+                    }
+                }
+
+                cmd.Parameters.Clear();
+                cmd.Parameters.Add(new SqlParameter("Type", SqlConfigSettings.SQLRemoteDBType));
+                if (key != null)
+                    cmd.Parameters.Add(new SqlParameter("Key", key));
+
+                using (SqlDataReader reader = cmd.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        commonSettings.Add(reader["Key"].ToString(), reader["Value"].ToString());
+                    }
+                }
             }
-
-            cmd.Parameters.Clear();
-            cmd.Parameters.Add(new SqlParameter("Type", SqlConfigSettings.SQLRemoteDBType));
-            if (key != null)
-                cmd.Parameters.Add(new SqlParameter("Key", key));
-
-            reader = cmd.ExecuteReader();
-            while (reader.Read())
+            finally
             {
-                commonSettings.Add(reader["Key"].ToString(), reader["Value"].ToString());
+                CloseConnection(ref sqlConnection);
             }
-
-            CloseConnection(ref sqlConnection);
             return commonSettings;
         }
 
@@ -203,18 +237,24 @@ namespace FaxAssistManager.Helpers
             string sql;
             SqlConnection sqlConnection;
             SqlHelper.OpenConnection(out sqlConnection);
-            sql = "UPDATE [dbo].[Settings] SET [Value] = @Value WHERE [Type]=@Type and [Key]=@Key";
-            SqlCommand cmd = new SqlCommand(sql, sqlConnection); 
-            cmd.Parameters.Add(new SqlParameter("Type", SqlConfigSettings.SqlCommonType));
-            cmd.Parameters.Add(new SqlParameter("Key", key));
-            cmd.Parameters.Add(new SqlParameter("Value", value));
-            if (cmd.ExecuteNonQuery() == 0)
+            try
             {
-                sql = "INSERT INTO [dbo].[Settings] ([Type],[Key],[Value]) VALUES (@Type, @Key, @Value)";
-                cmd.CommandText = sql;
-                cmd.ExecuteNonQuery();
+                sql = "UPDATE [dbo].[Settings] SET [Value] = @Value WHERE [Type]=@Type and [Key]=@Key";
+                SqlCommand cmd = new SqlCommand(sql, sqlConnection); 
+                cmd.Parameters.Add(new SqlParameter("Type", SqlConfigSettings.SqlCommonType));
+                cmd.Parameters.Add(new SqlParameter("Key", key));
+                cmd.Parameters.Add(new SqlParameter("Value", value));
+                if (cmd.ExecuteNonQuery() == 0)
+                {
+                    sql = "INSERT INTO [dbo].[Settings] ([Type],[Key],[Value]) VALUES (@Type, @Key, @Value)";
+                    cmd.CommandText = sql;
+                    cmd.ExecuteNonQuery();
+                }
             }
-            CloseConnection(ref sqlConnection);
+            finally
+            {
+                CloseConnection(ref sqlConnection);
+            }
         }
 
         public static void UpdateCommonSettings(string key,Int32 value)

@@ -40,7 +40,7 @@ namespace FaxAssistManager.Helpers
         }
               
 
-        static Regex emailAddressRegex = new Regex(@"[a-z0-9!#$%&'*+/=?^_`{|}~-]+(?:\.[a-z0-9!#$%&'*+/=?^_`{|}~-]+)*@(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+[a-z0-9](?:[a-z0-9-]*[a-z0-9])?", RegexOptions.Compiled, Common.RegexMatchTimeoutSecond);
+        static Regex emailAddressRegex = new Regex(@"^[a-z0-9!#$%&'*+/=?^_`{|}~-]+(?:\.[a-z0-9!#$%&'*+/=?^_`{|}~-]+)*@(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+[a-z0-9](?:[a-z0-9-]*[a-z0-9])?$", RegexOptions.Compiled | RegexOptions.IgnoreCase, Common.RegexMatchTimeoutSecond);
         public static bool IsValidEmail(string emailAddress)
         {
             return emailAddressRegex.IsMatch(emailAddress);

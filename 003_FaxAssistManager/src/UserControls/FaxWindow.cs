@@ -312,15 +312,15 @@ namespace FaxAssistManager.UserControls
 		public override void OnApplyTemplate()
 		{
 			base.OnApplyTemplate();
+			// Unwiring the old parts first keeps their handlers from staying attached when the
+			// template is applied again.
+			UnWireEvents();
 			TitleBar = GetTemplateChild("PART_TITLEBAR") as Grid;
 			MinimizeButton = GetTemplateChild("PART_MINIMIZE") as Button;
 			MaximizeButton = GetTemplateChild("PART_MAXIMIZE_RESTORE") as Button;
 			CloseButton = GetTemplateChild("PART_CLOSE") as Button;
             CancelLoaderButton = GetTemplateChild("CancelLoaderButton") as Button;
 			
-			// Unwiring first keeps handlers from being added twice when the template is applied
-			// again.
-			UnWireEvents();
 			WireEvents();
 
 			// Published through dependency properties so bound code can restore bounds, close, or
@@ -353,6 +353,12 @@ namespace FaxAssistManager.UserControls
 					// animation.
 					isSuspended = true;
 
+					// The re-entry returns at once, so the closing callback runs here.
+					if (this.OnWidowClosing != null)
+					{
+						this.OnWidowClosing(this.RestoreBounds, this.WindowState);
+					}
+
 					if (EnableAnimation)
 					{
 						// Close runs only after the fade ends. Because isSuspended is already
@@ -367,10 +373,12 @@ namespace FaxAssistManager.UserControls
 
 					return;
 				}
+
+				// Declined: the window stays open.
+				return;
 			}
 
-			// Reached when DataContext is not an IViewModel, or when the view model declined. In
-			// that case e.Cancel stays true, so no fade starts below.
+			// Reached when DataContext is not an IViewModel.
 			if (this.OnWidowClosing != null)
 			{
 				this.OnWidowClosing(this.RestoreBounds, this.WindowState);
@@ -402,8 +410,9 @@ namespace FaxAssistManager.UserControls
 		{
 			base.OnPreviewKeyDown(e);
 			// While busy, every key except Alt is swallowed in the tunnelling phase, so controls
-			// under the overlay get no input.
-			if (IsBusy && ((e.Key != Key.LeftAlt) && (e.Key != Key.RightAlt)))
+			// under the overlay get no input. Alt arrives as a system key.
+			Key key = e.Key == Key.System ? e.SystemKey : e.Key;
+			if (IsBusy && ((key != Key.LeftAlt) && (key != Key.RightAlt)))
 			{
 				e.Handled = true;
 			}

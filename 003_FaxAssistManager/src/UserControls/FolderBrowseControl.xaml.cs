@@ -378,12 +378,11 @@ namespace FaxAssistManager.UserControls
 
         /// <summary>
         /// Used so that different spellings of the same folder compare equal; "c:\docs\" and
-        /// "C:\Docs" both become "C:\DOCS". A relative path makes the Uri constructor throw, and
-        /// callers catch and log that.
+        /// "C:\Docs" both become "C:\DOCS". The path is taken as it is, so "#" and "%" stay.
         /// </summary>
         public static string NormalizePath(string path)
         {
-            return Path.GetFullPath(new Uri(path).LocalPath)
+            return Path.GetFullPath(path)
                        .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
                        .ToUpperInvariant();
         }

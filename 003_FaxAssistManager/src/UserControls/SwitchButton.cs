@@ -93,12 +93,12 @@ namespace FaxAssistManager.UserControls
         {
             base.OnApplyTemplate();
 
+            // Unwiring the old parts first keeps each handler attached only once, whether the
+            // same or new parts come back from a re-applied template.
+            UnWireEvents();
             _leftButton = GetTemplateChild("PART_LeftButton") as RadioButton;
             _rightButton = GetTemplateChild("PART_RightButton") as RadioButton;
 
-            // Unwiring first keeps each handler attached only once if the same parts come back
-            // from a re-applied template.
-            UnWireEvents();
             WireEvents();
 
             //Checks the left button by default

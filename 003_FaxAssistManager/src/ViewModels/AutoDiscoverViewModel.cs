@@ -325,7 +325,7 @@ namespace FaxAssistManager.ViewModels
 
                     // Get a listing of all folders.
                     this.ProcessText += $"Getting list of folders" + System.Environment.NewLine;
-                    if (imap.ListMailboxes("", "*").Count == 0)
+                    if ((imap.ListMailboxes("", "*")?.Count ?? 0) == 0)
                     {
                         this.ProcessText += $"No folders returned for ListMailboxes command." + sr;
                         return false;

@@ -127,7 +127,7 @@ namespace FaxAssistManager.ViewModels
                 this.TextBoxCursor = Cursors.Wait;
                 autoDiscoverWorker.DoWork += (s, e) =>
                 {
-                    this.StartValidate();
+                    this.StartValidate().Wait();
                 };
                 autoDiscoverWorker.RunWorkerCompleted += (s, e) =>
                 {
@@ -145,7 +145,7 @@ namespace FaxAssistManager.ViewModels
             }
         }
 
-        private async void StartValidate()
+        private async Task StartValidate()
         {
             try
             {

@@ -609,7 +609,7 @@ namespace FaxAssistManager.ViewModels
             try
             {
                 string productName = AssemblyProduct;
-                string version = string.Format("Version {0}", AssemblyVersion);
+                string version = AssemblyVersion;
 
                 // The text is rebuilt from empty each time, with the product and version header
                 // before the file contents.
@@ -661,7 +661,7 @@ namespace FaxAssistManager.ViewModels
             try
             {
                 string productName = AssemblyProduct;
-                string version = string.Format("Version {0}", AssemblyVersion);
+                string version = AssemblyVersion;
 
                 ManagerLogs = string.Empty;
                 ManagerLogs += "Product: " + productName + sr;
@@ -725,6 +725,8 @@ namespace FaxAssistManager.ViewModels
         {
             RaisePropertyChanged("AnyFailedRecords");
             RaisePropertyChanged("AnyProcessingRecords");
+            RaisePropertyChanged("FailedRecordsCount");
+            RaisePropertyChanged("ProcessingRecordsCount");
         }
 
         /// <summary>
