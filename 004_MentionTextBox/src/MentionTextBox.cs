@@ -200,13 +200,13 @@ namespace MentionTextBox
         {
             base.OnApplyTemplate();
 
+            // The old parts are unwired before the new ones are taken, so they keep no handlers,
+            // and parts that come back are wired once.
+            UnWireEvents();
             _popup = GetTemplateChild("PART_Popup") as Popup;
             _listBox = GetTemplateChild("PART_ListBox") as ListBox;
 
             // Wire up events (can called on every template refresh)
-            UnWireEvents();
-            // Unsubscribing first keeps handlers from being attached twice when the template
-            // returns the same parts.
             WireEvents();
         }
 
